@@ -3448,7 +3448,7 @@ public sealed class AppHost : ApplicationContext
             return default!;
         EnsureUiHandles();
         if (_uiHost.InvokeRequired)
-            return _uiHost.Invoke(func);
+            return (T)_uiHost.Invoke(func);
         return func();
     }
 

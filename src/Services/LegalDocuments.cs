@@ -8,6 +8,9 @@ namespace SELVILOR.App.Services;
 /// <summary>Legal documents shown in the tray (EULA / Privacy / Third-party models).</summary>
 public enum LegalDocumentKind
 {
+    /// <summary>
+    /// Eula is 0, so it is the default kind.
+    /// </summary>
     Eula,
     Privacy,
     ThirdParty,

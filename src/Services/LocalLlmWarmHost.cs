@@ -443,7 +443,7 @@ public static class LocalLlmWarmHost
             // Data is read and discarded. SequentialScan hints read-ahead, and FileShare.ReadWrite
             // lets the server open the file meanwhile. Example: a 4 GB file takes about 4096 reads
             // of 1 MiB.
-            await using var fs = new FileStream(
+            using var fs = new FileStream(
                 path,
                 FileMode.Open,
                 FileAccess.Read,

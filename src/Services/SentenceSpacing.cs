@@ -214,4 +214,13 @@ internal static partial class SentenceSpacing
 
     [GeneratedRegex(@"(?:\r?\n[ \t]*){2,}", RegexOptions.CultureInvariant)]
     private static partial Regex BlankLines();
+
+    // net48 has no regex source generator: the implementing parts of the [GeneratedRegex] methods above.
+    private static readonly Regex WordBoundaryCamelRegex = new(@"([a-zà-öø-ÿ])([A-ZÀ-ÖØ-Þ])", RegexOptions.CultureInvariant | RegexOptions.Compiled);
+    private static readonly Regex WhitespaceCollapseRegex = new(@"\s+", RegexOptions.CultureInvariant | RegexOptions.Compiled);
+    private static readonly Regex BlankLinesRegex = new(@"(?:\r?\n[ \t]*){2,}", RegexOptions.CultureInvariant | RegexOptions.Compiled);
+
+    private static partial Regex WordBoundaryCamel() => WordBoundaryCamelRegex;
+    private static partial Regex WhitespaceCollapse() => WhitespaceCollapseRegex;
+    private static partial Regex BlankLines() => BlankLinesRegex;
 }

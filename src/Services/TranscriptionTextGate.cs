@@ -3,6 +3,9 @@ namespace SELVILOR.App.Services;
 /// <summary>Why transcription text was replaced with an empty result (not a composer error).</summary>
 internal enum GateRejectReason
 {
+    /// <summary>
+    /// None is 0, so a default value means no rejection.
+    /// </summary>
     None,
     EmptyAudio,
     UnclearRecording,

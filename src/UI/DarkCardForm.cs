@@ -629,6 +629,6 @@ internal sealed class DarkTitleBar : Panel
         // Releasing capture and sending a caption button-down makes Windows run its own move loop,
         // as if the user grabbed a native title bar.
         ReleaseCapture();
-        SendMessage(_owner.Handle, WM_NCLBUTTONDOWN, HTCAPTION, IntPtr.Zero);
+        SendMessage(_owner.Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero);
     }
 }

@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
 using SELVILOR.App.Localization;
-using SELVILOR.App.Theme;
 
 namespace SELVILOR.App.UI;
 

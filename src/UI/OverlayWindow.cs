@@ -1,11 +1,7 @@
 using System.Drawing.Drawing2D;
 using GarriRa.Prompts;
-using SELVILOR.App.Application;
-using SELVILOR.App.Backends;
 using SELVILOR.App.Config;
 using SELVILOR.App.Core;
-using SELVILOR.App.Infrastructure;
-using SELVILOR.App.Infrastructure.Contracts;
 using SELVILOR.App.Localization;
 using Timer = System.Windows.Forms.Timer;
 
