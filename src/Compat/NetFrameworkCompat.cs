@@ -5,6 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.Mail;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 namespace System.Text.RegularExpressions
 {
@@ -57,6 +58,12 @@ namespace SELVILOR.App
             }
         }
 
+        extension(MatchCollection matches)
+        {
+            /// <summary>MatchCollection is an IEnumerable&lt;Match&gt; only from .NET Core 2.0 on.</summary>
+            public IEnumerable<TResult> Select<TResult>(Func<Match, TResult> selector) => matches.Cast<Match>().Select(selector);
+        }
+
         extension(MailAddress)
         {
             public static bool TryCreate(string? address, [NotNullWhen(true)] out MailAddress? result)
@@ -107,6 +114,23 @@ namespace SELVILOR.App
                 set { }
             }
         }
+
+        private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+
+        extension(Control control)
+        {
+            /// <summary>Control.DeviceDpi where the runtime has it; Mono's WinForms lacks it, so there the DPI its Graphics reports.</summary>
+            public int GetDeviceDpi()
+            {
+                if (!IsMono)
+                    return ReadDeviceDpi(control);
+                using var graphics = control.CreateGraphics();
+                return (int)graphics.DpiX;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int ReadDeviceDpi(Control control) => control.DeviceDpi;
 
         private const int EM_SETCUEBANNER = 0x1501;
 

@@ -48,7 +48,7 @@ public sealed class AppHost : ApplicationContext
     /// The runtime config service upgrades bundled assets, unlike the bootstrap service used in Run
     /// before the wizard.
     /// </summary>
-    private readonly ConfigService _configService = new(autoUpgradeBundledAssets: true);
+    private readonly ConfigService _configService = new(ensureDataDirectories: true);
     private readonly HiddenHostForm _uiHost = new();
     private readonly HotkeyService _hotkeys;
     private readonly SessionManager _sessions = new();
@@ -495,7 +495,7 @@ public sealed class AppHost : ApplicationContext
         // not upgrade bundled assets.
         using (var wizardHost = new HiddenHostForm())
         {
-            var bootstrapService = new ConfigService(autoUpgradeBundledAssets: false);
+            var bootstrapService = new ConfigService(ensureDataDirectories: false);
             var beforeWizard = bootstrapService.Load(false);
 
             if (FirstRunWizard.NeedsRun(beforeWizard))
@@ -510,7 +510,7 @@ public sealed class AppHost : ApplicationContext
                     return;
                 // A ref argument may replace bootstrapService, but a fresh upgrading service is
                 // created anyway for the runtime stage.
-                bootstrapService = new ConfigService(autoUpgradeBundledAssets: true);
+                bootstrapService = new ConfigService(ensureDataDirectories: true);
             }
         }
 
@@ -519,7 +519,7 @@ public sealed class AppHost : ApplicationContext
         TempArtifactCleanup.TryRemoveOldArtifacts();
         AppLogger.Info($"{AppBranding.Name} launching — install={AppPaths.InstallRoot} data={AppPaths.DataRoot}");
 
-        var service = new ConfigService(autoUpgradeBundledAssets: true);
+        var service = new ConfigService(ensureDataDirectories: true);
         // Loaded again after the wizard, because the wizard or the data-root choice may have moved
         // the data folders.
         var config = service.Load(true);
@@ -533,7 +533,7 @@ public sealed class AppHost : ApplicationContext
         LegalAcceptanceSync.TrySyncInBackground(config);
         service.Save(config);
 
-        Application.Run(new TrayApplicationContext(config, service));
+        Application.Run(new AppHost(config));
     }
 
     private static void EnsureDataFolders()
@@ -709,7 +709,7 @@ public sealed class AppHost : ApplicationContext
                 Language = "all",
             };
 
-            using var form = new PersonalDictionaryEntryForm(draft, isQuickAdd: true);
+            using var form = new PersonalDictionaryEntryForm(draft, isNew: true);
             // TopMost keeps the dialog above the foreground app the text was captured from.
             form.TopMost = true;
             form.StartPosition = FormStartPosition.CenterScreen;
@@ -812,7 +812,7 @@ public sealed class AppHost : ApplicationContext
             _configService.Save(Config);
             // Config is replaced with a freshly loaded object; any reference taken earlier still
             // points at the old object.
-            Config = _configService.Load(allowSeed: true);
+            Config = _configService.Load(createIfMissing: true);
         }
         catch (Exception ex)
         {
@@ -843,7 +843,7 @@ public sealed class AppHost : ApplicationContext
             HardwareSuggestionService.EnforceBackendRules(Config);
             RuntimeProfileResolver.SyncAsrBackendFromRuntimeProfile(Config);
             _configService.Save(Config);
-            Config = _configService.Load(allowSeed: true);
+            Config = _configService.Load(createIfMissing: true);
             // If the GPU passed but the local model bench could not run because the model is
             // missing, the user is offered the download and a second bench.
             if (!bench.IsComplete && bench.WhisperGpuOk && !HardwareBenchState.CanRunGemmaBench(Config))
@@ -880,7 +880,8 @@ public sealed class AppHost : ApplicationContext
         {
             downloaded = await DependencyBootstrap.RunSelectedLocalModelBootstrapAsync(
                 Config,
-                status => RunOnUi(() => _settingsForm?.SetHardwareProbeProgress(status.Percent))).ConfigureAwait(false);
+                status => RunOnUi(() => _settingsForm?.SetHardwareProbeProgress(status.Percent)),
+                CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -903,7 +904,7 @@ public sealed class AppHost : ApplicationContext
         HardwareSuggestionService.EnforceBackendRules(Config);
         RuntimeProfileResolver.SyncAsrBackendFromRuntimeProfile(Config);
         _configService.Save(Config);
-        Config = _configService.Load(allowSeed: true);
+        Config = _configService.Load(createIfMissing: true);
         LocalLlmWarmHost.ApplyPolicy(Config, null);
     }
 
@@ -1253,7 +1254,7 @@ public sealed class AppHost : ApplicationContext
         RunOnUi(() => _tray.ShowBalloonTip(4000, "GarriRa", Lang.T("notify_local_model_downloading"), ToolTipIcon.Info));
         try
         {
-            if (await DependencyBootstrap.RunSelectedLocalModelBootstrapAsync(config, _ => { })
+            if (await DependencyBootstrap.RunSelectedLocalModelBootstrapAsync(config, _ => { }, CancellationToken.None)
                     .ConfigureAwait(false))
             {
                 RunOnUi(() =>
@@ -1643,7 +1644,7 @@ public sealed class AppHost : ApplicationContext
 
             // Reloaded after the startup probe, because the probe saved hardware results that this
             // in-memory Config does not have yet.
-            Config = _configService.Load(allowSeed: true);
+            Config = _configService.Load(createIfMissing: true);
         }
 
         if (!stillWanted())
@@ -1998,7 +1999,7 @@ public sealed class AppHost : ApplicationContext
         {
             try
             {
-                var form = new FirstRunBootstrapForm(Config, localModelOnly: true);
+                var form = new FirstRunBootstrapForm(Config, selectedModelOnly: true);
                 EventHandler? onFinished = null;
                 onFinished = (_, _) =>
                 {
@@ -2046,7 +2047,7 @@ public sealed class AppHost : ApplicationContext
 
         try
         {
-            Config = _configService.Load(allowSeed: true);
+            Config = _configService.Load(createIfMissing: true);
             // Held hotkey modifiers are released first, so the simulated paste is not combined
             // with them.
             await Task.Run(ForegroundSelectionCapture.ReleaseHotkeyModifiers);
@@ -2355,7 +2356,7 @@ public sealed class AppHost : ApplicationContext
     /// </summary>
     private void ShowDictationResultPanelIfEnabled()
     {
-        Config = _configService.Load(allowSeed: true);
+        Config = _configService.Load(createIfMissing: true);
         var possiblyIncomplete = LastDictationResultStore.TryLoad()?.PossiblyIncomplete ?? false;
         if (possiblyIncomplete)
             ShowTrayBalloon(Lang.T("notify_possibly_incomplete"));
@@ -2372,7 +2373,7 @@ public sealed class AppHost : ApplicationContext
             return;
         }
 
-        Config = _configService.Load(allowSeed: true);
+        Config = _configService.Load(createIfMissing: true);
         if (_dictationResultPanel != null && !_dictationResultPanel.IsDisposed)
         {
             _dictationResultPanel.ReloadFromConfig(Config);
@@ -2428,7 +2429,7 @@ public sealed class AppHost : ApplicationContext
 
     private void OpenSettings()
     {
-        Config = _configService.Load(allowSeed: true);
+        Config = _configService.Load(createIfMissing: true);
         if (_settingsForm != null && !_settingsForm.IsDisposed)
         {
             _settingsForm.ReloadFromConfig(Config);
@@ -2924,7 +2925,7 @@ public sealed class AppHost : ApplicationContext
         _applyingPrivacyMode = true;
         try
         {
-            if (!ContextPresetService.TrySetPrivacyMode(Config, enabled, markUserOverride: true))
+            if (!ContextPresetService.TrySetPrivacyMode(Config, enabled, restoreOnExit: true))
             {
                 var reasonKey = LocalLlmAvailability.PrivacyBlockReasonKey(Config)
                                 ?? "privacy_unavailable_hardware";

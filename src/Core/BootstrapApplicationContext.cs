@@ -13,7 +13,7 @@ internal sealed class BootstrapApplicationContext : ApplicationContext
     {
         // The form is the MainForm, so closing it ends Application.Run and returns control to the
         // wizard.
-        var form = new FirstRunBootstrapForm(config, hideHost: false);
+        var form = new FirstRunBootstrapForm(config);
         form.BootstrapFinished += (_, _) => OnBootstrapFinished(form, config, configService);
         MainForm = form;
         form.StartBootstrap();

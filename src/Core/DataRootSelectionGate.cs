@@ -50,7 +50,7 @@ internal static class DataRootSelectionGate
         {
             // The old service still points at the previous root; reloading makes later saves land
             // in the new folder.
-            configService = new ConfigService(forceReload: true);
+            configService = new ConfigService(ensureDataDirectories: true);
         }
 
         // Creates the folders the app writes to under the new root; CreateDirectory does nothing

@@ -70,8 +70,8 @@ internal static class FirstRunWizard
 
                     // Reloads from the chosen data root so that config saved there is used, then
                     // reapplies the language picked before the root was known.
-                    configService = new ConfigService(forceReload: true);
-                    config = configService.Load(forceReload: true);
+                    configService = new ConfigService(ensureDataDirectories: true);
+                    config = configService.Load(createIfMissing: true);
                     config.Ui.Language = chosenLanguage;
                     configService.Save(config);
                     step = Step.LocalAi;
@@ -91,7 +91,7 @@ internal static class FirstRunWizard
 
                     // The AI step saved its choice through configService; reloading keeps the
                     // in-memory copy the same as the file.
-                    config = configService.Load(forceReload: true);
+                    config = configService.Load(createIfMissing: true);
                     step = Step.Legal;
                     break;
                 case Step.Legal:
@@ -144,7 +144,7 @@ internal static class FirstRunWizard
 
                         // The bootstrap context saved its own config, so it is reloaded and its
                         // language reapplied.
-                        config = configService.Load(forceReload: true);
+                        config = configService.Load(createIfMissing: true);
                         Lang.Set(config.Ui.Language);
                     }
 
@@ -183,7 +183,7 @@ internal static class FirstRunWizard
 
     private static WizardStepResult TryPickLocalAiStep(AppConfig config, ConfigService configService, IWin32Window owner)
     {
-        using var form = new LocalAiChoiceForm(wizardMode: true);
+        using var form = new LocalAiChoiceForm(allowBack: true);
         var result = form.ShowDialog(owner);
         if (result == DialogResult.Cancel)
         {

@@ -32,7 +32,7 @@ internal static class LegalAcceptanceGate
 
         using var form = new LegalAcceptanceForm(
             config.Ui.Language,
-            wizardMode: true,
+            allowBack: true,
             marketingOptOut: config.Legal.MarketingOptOut);
         var result = form.ShowDialog(owner);
         if (result == DialogResult.Cancel)

@@ -144,7 +144,7 @@ public sealed class SessionManager
                 micOpened = _micOpenedTimestamp = Stopwatch.GetTimestamp();
                 _recorder.Start(config, sessionId,
                     maxDurationSeconds: 900,
-                    stopwatchTimestamp: hotkeyTimestamp);
+                    hotkeyTimestamp: hotkeyTimestamp);
                 StartRecordingPreparation(prepareInBackground);
             }
             AppLogger.Info("Recording started: " + profile.Id);
@@ -559,10 +559,10 @@ public sealed class SessionManager
             return ([ProcessingPhaseKind.Transcribe], Cloud: false);
 
         if (DictationProfile.IsTranslate(profile.Id))
-            return ([ProcessingPhaseKind.Transcribe, local ? ProcessingPhaseKind.LocalTranslate : ProcessingPhaseKind.CloudTranslate], Cloud: !local);
+            return ([ProcessingPhaseKind.Transcribe, local ? ProcessingPhaseKind.TranslateLocal : ProcessingPhaseKind.TranslateCloud], Cloud: !local);
 
         if (AiFeature.IsRefineEnabled(config))
-            return ([ProcessingPhaseKind.Transcribe, local ? ProcessingPhaseKind.LocalRefine : ProcessingPhaseKind.CloudRefine], Cloud: !local);
+            return ([ProcessingPhaseKind.Transcribe, local ? ProcessingPhaseKind.RefineLocal : ProcessingPhaseKind.RefineCloud], Cloud: !local);
 
         return ([ProcessingPhaseKind.Transcribe], Cloud: false);
     }

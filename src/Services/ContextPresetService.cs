@@ -36,7 +36,7 @@ internal static class ContextPresetService
     public static bool CanEnablePrivacy(AppConfig config)
     {
         var mode = LocalLlmAvailability.GetPrivacyPresetMode(config);
-        return mode == PrivacyPresetMode.FullLocalAi || mode == PrivacyPresetMode.WhisperOnly;
+        return mode == PrivacyPresetMode.Full || mode == PrivacyPresetMode.WhisperOnly;
     }
 
     /// <summary>Single entry point for turning Privacy on or off.</summary>
@@ -100,7 +100,7 @@ internal static class ContextPresetService
 
     /// <summary>
     /// WhisperOnly allows only the raw tone, no refine or translate, and a non-local backend.
-    /// FullLocalAi requires the local backend.
+    /// Full requires the local backend.
     /// </summary>
     public static bool ViolatesPrivacyContract(AppConfig config)
     {
@@ -108,7 +108,7 @@ internal static class ContextPresetService
             return false;
 
         var mode = LocalLlmAvailability.GetPrivacyPresetMode(config);
-        if (mode is PrivacyPresetMode.Unavailable or PrivacyPresetMode.CloudOnly)
+        if (mode is PrivacyPresetMode.Unavailable or PrivacyPresetMode.NeedsGemma)
             return true;
 
         if (WhisperProfileDefaults.IsCloudLight(config.Engine.Asr.Performance.SpeedProfile))
@@ -132,7 +132,7 @@ internal static class ContextPresetService
 
         // Any other mode reaching here is WhisperOnly that passed every check above, so it returns
         // false.
-        return mode == PrivacyPresetMode.FullLocalAi && !AiBackendMode.IsLocal(config);
+        return mode == PrivacyPresetMode.Full && !AiBackendMode.IsLocal(config);
     }
 
     private static void ApplyPrivacy(AppConfig config)
@@ -151,7 +151,7 @@ internal static class ContextPresetService
         config.Engine.Asr.Performance.SpeedProfile = "accurate";
         WhisperProfileDefaults.ApplyAccurateDecodeDefaults(config.Engine.Asr.Performance);
 
-        if (mode == PrivacyPresetMode.FullLocalAi)
+        if (mode == PrivacyPresetMode.Full)
         {
             config.Ai.Backend = "local";
             RefinePrompts.ApplyDictationTone(config, config.Ai.Style);
@@ -221,7 +221,7 @@ internal static class ContextPresetService
 
         var mode = LocalLlmAvailability.GetPrivacyPresetMode(config);
         // Nothing can be enforced in these modes. ViolatesPrivacyContract reports them instead.
-        if (mode is PrivacyPresetMode.Unavailable or PrivacyPresetMode.CloudOnly)
+        if (mode is PrivacyPresetMode.Unavailable or PrivacyPresetMode.NeedsGemma)
             return;
 
         config.Engine.Asr.Performance.SpeedProfile = "accurate";
@@ -233,7 +233,7 @@ internal static class ContextPresetService
             if (AiBackendMode.IsLocal(config))
                 config.Ai.Backend = "cloud";
         }
-        else if (mode == PrivacyPresetMode.FullLocalAi)
+        else if (mode == PrivacyPresetMode.Full)
         {
             config.Ai.Backend = "local";
             RefinePrompts.ApplyDictationTone(config, config.Ai.Style);
@@ -247,7 +247,7 @@ internal static class ContextPresetService
             config.Engine.Asr.Performance.SpeedProfile = "accurate";
 
         // Local is set again only if the backend is still usable after Enforce.
-        if (mode == PrivacyPresetMode.FullLocalAi && LocalLlmAvailability.CanUseLocalBackend(config))
+        if (mode == PrivacyPresetMode.Full && LocalLlmAvailability.CanUseLocalBackend(config))
             config.Ai.Backend = "local";
 
         if (mode == PrivacyPresetMode.WhisperOnly)

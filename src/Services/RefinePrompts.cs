@@ -57,7 +57,7 @@ Feladat: az alábbi diktált szöveget írd át {styleLabel} stílusban, kész, 
 
 Példák ({styleLabel}):
 
-{StylePromptSpec.FormatExamples("hu", polish, includeExplanation: false)}
+{StylePromptSpec.FormatExamples("hu", polish, contrast: false)}
 
 Kimenet: csak a kész szöveg magyarul, címke, idézőjel és magyarázat nélkül.
 """;
@@ -77,7 +77,7 @@ Task: rewrite the dictated text below in the {styleLabel} style, as finished Eng
 
 Examples ({styleLabel}):
 
-{StylePromptSpec.FormatExamples("en", polish, includeExplanation: false)}
+{StylePromptSpec.FormatExamples("en", polish, contrast: false)}
 
 Output: only the finished text in English, with no label, quotes or explanation.
 """;
@@ -108,7 +108,7 @@ Task: translate the Hungarian dictation below into English in the {styleLabel} s
 
 Examples ({styleLabel}):
 
-{StylePromptSpec.FormatExamples("translate", polish, includeExplanation: false)}
+{StylePromptSpec.FormatExamples("translate", polish, contrast: false)}
 
 Output: only the finished English text, with no label, quotes or explanation. Never output Hungarian.
 """;

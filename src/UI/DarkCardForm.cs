@@ -235,7 +235,7 @@ public class DarkCardForm : Form
         if (_dpiScaleApplied)
             return;
 
-        var dpi = DeviceDpi;
+        var dpi = this.GetDeviceDpi();
         // At 96 DPI or below no scaling is applied; the flag makes scaling happen at most once, so
         // a second load cannot double it.
         if (dpi <= 96)

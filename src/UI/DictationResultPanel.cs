@@ -471,7 +471,7 @@ internal sealed class DictationResultPanel : DarkCardForm
 
             // The entry form is made topmost and forced to the foreground once shown. This panel
             // is itself TopMost, so a normal dialog could open behind it.
-            using var form = new PersonalDictionaryEntryForm(entry, addMode: true);
+            using var form = new PersonalDictionaryEntryForm(entry, isNew: true);
             form.TopMost = true;
             form.StartPosition = FormStartPosition.CenterScreen;
             form.Shown += (_, _) => ForceToForeground(form);

@@ -261,7 +261,7 @@ public sealed class LocalAiChoiceForm : DarkCardForm
         button.Tag = (title, hint);
         // Scales the 72 pixel minimum to the button's DPI. For example, at 120 DPI the minimum is
         // 72 * 120 / 96 = 90.
-        var minH = ChoiceButtonMinHeight * button.DeviceDpi / 96;
+        var minH = ChoiceButtonMinHeight * button.GetDeviceDpi() / 96;
         button.Height = Math.Max(minH, MeasureChoiceButtonHeight(button.Width, button.Padding, title, hint));
         button.Invalidate();
     }

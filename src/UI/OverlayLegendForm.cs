@@ -292,7 +292,7 @@ internal sealed class OverlayLegendForm : DarkCardForm
 
         CardTitle = Lang.T("onboarding_legend_title");
         _introLabel.Text = Lang.T("onboarding_legend_intro");
-        _primaryButton.Text = _phase == OverlayLegendPhase.Intro
+        _primaryButton.Text = _phase == OverlayLegendPhase.Orient
             ? Lang.T("onboarding_next")
             : Lang.T("onboarding_done");
         _trayTipLabel.Text = _phase == OverlayLegendPhase.Finale

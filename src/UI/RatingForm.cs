@@ -256,7 +256,7 @@ internal sealed class RatingForm : DarkCardForm
         _config.Review.RewardCelebrated = true;
         try
         {
-            var fresh = _configService.Load(create: false);
+            var fresh = _configService.Load(createIfMissing: false);
             fresh.Review.Submitted = true;
             fresh.Review.RewardCelebrated = true;
             _configService.Save(fresh);

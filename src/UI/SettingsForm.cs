@@ -552,7 +552,7 @@ public sealed class SettingsForm : DarkCardForm
         // The opt-in is set before the bootstrap starts, so the bootstrap sees local AI as
         // requested.
         _workingCopy.Ai.LocalLlmOptIn = true;
-        using var bootstrap = new FirstRunBootstrapForm(_workingCopy, skipHardwareProbe: true);
+        using var bootstrap = new FirstRunBootstrapForm(_workingCopy);
         bootstrap.StartBootstrap();
         // The modal loop keeps running while StartBootstrap's work proceeds. Success is read only
         // after the dialog closes.
@@ -1734,7 +1734,7 @@ public sealed class SettingsForm : DarkCardForm
     {
         // A deep copy made by reloading from the snapshot with migration, so the clone also
         // carries migrated fields.
-        var cloned = new ConfigService(useMigration: true).LoadFromSnapshot(source);
+        var cloned = ConfigService.LoadFromSnapshot(source);
         return cloned;
     }
 

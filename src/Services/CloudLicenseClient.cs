@@ -1,0 +1,164 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using SELVILOR.App.Config;
+
+namespace SELVILOR.App.Services;
+
+/// <summary>
+/// The licence check: asks the server whether this device may run, from whatever it holds (an
+/// entitlement, a typed licence key, or nothing). The startup gate and AppHost's periodic recheck
+/// both decide from it.
+/// </summary>
+public static class CloudLicenseClient
+{
+    /// <summary>
+    /// Shared by the licence and billing clients; the names on the wire come from each type's
+    /// JsonPropertyName attributes or the anonymous bodies' snake_case member names.
+    /// </summary>
+    public static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
+
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(45) };
+
+    private sealed class ActivateApiResponse
+    {
+        [JsonPropertyName("ok")]
+        public bool Ok { get; set; }
+
+        [JsonPropertyName("error")]
+        public string? Error { get; set; }
+
+        [JsonPropertyName("entitlement_id")]
+        public string? EntitlementId { get; set; }
+
+        [JsonPropertyName("support_id")]
+        public string? SupportId { get; set; }
+
+        [JsonPropertyName("plan")]
+        public string? Plan { get; set; }
+
+        [JsonPropertyName("expires_at_utc")]
+        public DateTimeOffset? ExpiresAtUtc { get; set; }
+
+        [JsonPropertyName("offline_token")]
+        public string? OfflineToken { get; set; }
+
+        [JsonPropertyName("offline_valid_until_utc")]
+        public DateTimeOffset? OfflineValidUntilUtc { get; set; }
+    }
+
+    /// <summary>
+    /// True only when the server confirms a licence for this device now, or, for a stored
+    /// entitlement, within its offline grace when the server cannot be reached. Otherwise false
+    /// with a caption key: "license_check_failed", "license_api_missing" and
+    /// "license_offline_expired" mean the server gave no answer; the rest are its refusals.
+    /// Blocks until the server answers.
+    /// </summary>
+    public static bool EnsureLicensed(AppConfig config, out string? errorKey)
+    {
+        var profile = UserLicenseStore.LoadProfile();
+        if (profile.IsEntitlement)
+        {
+            if (EntitlementClient.TryResolve(config, out errorKey))
+                return true;
+            // A device that had an offline licence hears that its offline period ran out.
+            if (errorKey == "license_check_failed" && !string.IsNullOrWhiteSpace(profile.OfflineToken))
+                errorKey = "license_offline_expired";
+            return false;
+        }
+
+        if (!string.IsNullOrWhiteSpace(profile.LicenseKey))
+            return TryActivateKey(config, profile.LicenseKey!.Trim(), out errorKey);
+
+        // Nothing stored: the server may still know this device from an earlier install.
+        if (!EntitlementClient.TryRecoverDevice(config, out var recoverError))
+        {
+            errorKey = recoverError;
+            return false;
+        }
+
+        // An ok answer counts only when it left an entitlement behind.
+        if (UserLicenseStore.LoadProfile().IsEntitlement)
+        {
+            errorKey = null;
+            return true;
+        }
+
+        errorKey = "license_not_activated";
+        return false;
+    }
+
+    /// <summary>
+    /// Activates a typed licence key on this device; the server answers with the entitlement it
+    /// becomes, which replaces the key in the store.
+    /// </summary>
+    private static bool TryActivateKey(AppConfig config, string key, out string? errorKey)
+    {
+        var baseUrl = config.Api.BaseUrl?.TrimEnd('/');
+        if (string.IsNullOrWhiteSpace(baseUrl))
+        {
+            errorKey = "license_api_missing";
+            return false;
+        }
+
+        var machineId = MachineIdProvider.GetOrCreate();
+        var body = new
+        {
+            license_key = key,
+            machine_id = machineId,
+            device_fingerprint = HardwareFingerprint.Compute()
+        };
+
+        try
+        {
+            using var res = Http.PostAsJsonAsync(baseUrl + "/v1/license/activate", body, JsonOptions).ConfigureAwait(false)
+                .GetAwaiter().GetResult();
+            // Like the entitlement calls, a non-2xx status counts as no answer.
+            if (!res.IsSuccessStatusCode)
+            {
+                errorKey = "license_check_failed";
+                return false;
+            }
+
+            var resp = res.Content.ReadFromJsonAsync<ActivateApiResponse>(JsonOptions).ConfigureAwait(false)
+                .GetAwaiter().GetResult();
+            if (resp?.Ok != true || string.IsNullOrWhiteSpace(resp.EntitlementId))
+            {
+                errorKey = MapApiError(resp?.Error);
+                return false;
+            }
+
+            UserLicenseStore.SaveEntitlement(
+                resp.EntitlementId!.Trim(),
+                resp.SupportId,
+                resp.Plan,
+                resp.ExpiresAtUtc,
+                machineId,
+                resp.OfflineToken,
+                resp.OfflineValidUntilUtc,
+                null);
+            errorKey = null;
+            return true;
+        }
+        catch (HttpRequestException) { }
+        catch (TaskCanceledException) { }
+        catch (Exception ex) when (ex is JsonException or NotSupportedException)
+        {
+            AppLogger.Warn($"Licence activation: unreadable response body ({ex.GetType().Name}).");
+        }
+
+        errorKey = "license_check_failed";
+        return false;
+    }
+
+    /// <summary>The server's refusal codes as captions; null and unknown codes are "license_denied".</summary>
+    private static string MapApiError(string? error) => error switch
+    {
+        "trial_expired" => "trial_expired",
+        "entitlement_bound_to_other_device" => "license_other_machine",
+        "invalid_entitlement" => "license_invalid",
+        "license_revoked" => "license_revoked",
+        "license_expired" => "license_expired",
+        _ => "license_denied"
+    };
+}

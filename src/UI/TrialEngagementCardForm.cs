@@ -1,0 +1,181 @@
+using System.Drawing.Drawing2D;
+using SELVILOR.App.Localization;
+
+namespace SELVILOR.App.UI;
+
+/// <summary>
+/// Non-activating trial card beside the tray: one text (a Lang key) and, for progress and reward
+/// cards, a bar filled to the usage ratio. "Got it" closes it; the host closes it with
+/// <see cref="DismissWithoutAck"/> when a recording starts.
+/// </summary>
+internal sealed class TrialEngagementCardForm : DarkCardForm
+{
+    private const int WsExNoActivate = 0x08000000;
+    private const int WsExToolWindow = 0x00000080;
+    private const int CardWidth = 348;
+    private const int BodyWidth = CardWidth - 40;
+
+    private readonly string _bodyKey;
+    private readonly Label _body;
+    private readonly UsageBar? _bar;
+    private readonly Button _gotIt;
+    private readonly Panel _footer;
+
+    public TrialEngagementCardForm(string bodyKey, double? ratio)
+    {
+        _bodyKey = bodyKey;
+
+        CardTitle = AppBranding.Name;
+        ShowCloseButton = false;
+        ShowInTaskbar = false;
+        TopMost = true;
+        Width = CardWidth;
+        MinimumSize = new Size(CardWidth, 150);
+        StartPosition = FormStartPosition.Manual;
+
+        _body = new Label
+        {
+            AutoSize = true,
+            Dock = DockStyle.Top,
+            MaximumSize = new Size(BodyWidth, 0),
+            Padding = new Padding(20, 14, 20, 8),
+            ForeColor = DarkTheme.TextPrimary,
+            Font = DarkTheme.HelpFont,
+            BackColor = Color.Transparent,
+        };
+
+        if (ratio is { } value)
+        {
+            _bar = new UsageBar
+            {
+                Dock = DockStyle.Top,
+                Height = 8,
+                Ratio = Math.Max(0, Math.Min(1, value)),
+                Margin = Padding.Empty,
+            };
+        }
+
+        _gotIt = new Button
+        {
+            AutoSize = false,
+            Size = new Size(112, 34),
+            Dock = DockStyle.Right,
+        };
+        DarkTheme.StyleButton(_gotIt, DarkTheme.ButtonKind.Primary);
+        _gotIt.Click += (_, _) => Close();
+
+        _footer = new Panel
+        {
+            Dock = DockStyle.Bottom,
+            Height = 64,
+            Padding = new Padding(20, 12, 20, 18),
+            BackColor = DarkTheme.Background,
+        };
+        _footer.Controls.Add(_gotIt);
+
+        // Docked controls lay out in reverse add order: the body on top, the bar under it, the
+        // footer at the bottom. The bar sits in a padded holder so it lines up with the text.
+        ContentPanel.Controls.Add(_footer);
+        if (_bar != null)
+        {
+            var barHolder = new Panel
+            {
+                Dock = DockStyle.Top,
+                Height = _bar.Height + 8,
+                Padding = new Padding(20, 4, 20, 4),
+                BackColor = DarkTheme.Background,
+            };
+            barHolder.Controls.Add(_bar);
+            ContentPanel.Controls.Add(barHolder);
+        }
+
+        ContentPanel.Controls.Add(_body);
+
+        AcceptButton = _gotIt;
+        ApplyTexts();
+        Lang.Changed += ApplyTexts;
+        FormClosed += (_, _) => Lang.Changed -= ApplyTexts;
+    }
+
+    protected override bool ShowWithoutActivation => true;
+
+    protected override CreateParams CreateParams
+    {
+        get
+        {
+            var cp = base.CreateParams;
+            cp.ExStyle |= WsExNoActivate | WsExToolWindow;
+            return cp;
+        }
+    }
+
+    /// <summary>Closes the card because the user got busy; nothing about it is recorded.</summary>
+    public void DismissWithoutAck()
+    {
+        if (!IsDisposed)
+            Close();
+    }
+
+    protected override void OnLoad(EventArgs e)
+    {
+        base.OnLoad(e);
+        FitHeight();
+        PositionNearTray();
+    }
+
+    private void ApplyTexts()
+    {
+        CardTitle = AppBranding.Name;
+        _body.Text = Lang.T(_bodyKey);
+        _gotIt.Text = Lang.T("ai_accuracy_notice_ok");
+    }
+
+    private void FitHeight()
+    {
+        var chrome = Height - ContentPanel.ClientSize.Height;
+        var barHeight = _bar != null ? _bar.Height + 8 : 0;
+        Height = Math.Max(MinimumSize.Height, chrome + _body.PreferredSize.Height + barHeight + _footer.Height);
+    }
+
+    private void PositionNearTray()
+    {
+        var work = Screen.FromPoint(Cursor.Position).WorkingArea;
+        Location = new Point(
+            Math.Max(work.Left + 12, work.Right - Width - 12),
+            Math.Max(work.Top + 12, work.Bottom - Height - 12));
+    }
+
+    /// <summary>A rounded track filled to Ratio with the accent colour.</summary>
+    private sealed class UsageBar : Control
+    {
+        public UsageBar()
+        {
+            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
+                     | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
+            BackColor = DarkTheme.Background;
+        }
+
+        public double Ratio { get; set; }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            var g = e.Graphics;
+            g.Clear(BackColor);
+            if (Width <= 2 || Height <= 2)
+                return;
+
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            var track = new Rectangle(0, 0, Width - 1, Height - 1);
+            using (var path = DarkTheme.RoundedRect(track, Height / 2))
+            using (var brush = new SolidBrush(DarkTheme.ProgressTrack))
+                g.FillPath(brush, path);
+
+            var filled = (int)Math.Round(track.Width * Ratio);
+            if (filled < 2)
+                return;
+            using (var path = DarkTheme.RoundedRect(new Rectangle(0, 0, filled, track.Height), Height / 2))
+            using (var brush = new SolidBrush(DarkTheme.Accent))
+                g.FillPath(brush, path);
+        }
+    }
+}
