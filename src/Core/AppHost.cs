@@ -533,7 +533,9 @@ public sealed class AppHost : ApplicationContext
         LegalAcceptanceSync.TrySyncInBackground(config);
         service.Save(config);
 
-        Application.Run(new AppHost(config));
+        var host = new AppHost(config);
+        host.ActivateTray(showReadyBalloon: true);
+        Application.Run(host);
     }
 
     private static void EnsureDataFolders()

@@ -6,8 +6,17 @@ namespace SELVILOR.App.Services;
 public static class MachineIdProvider
 {
     private static string? _cached;
+    private static readonly object Gate = new();
 
     public static string GetOrCreate()
+    {
+        // The licence check and the background legal sync ask at the same time on a first start;
+        // one of them creates the file.
+        lock (Gate)
+            return GetOrCreateCore();
+    }
+
+    private static string GetOrCreateCore()
     {
         // The in-process cache only exists after the first call. An id read from the file is
         // reused only when it has at least 8 characters. Shorter or blank content is regenerated

@@ -13,7 +13,7 @@ internal sealed class TrialEngagementCardForm : DarkCardForm
     private const int WsExNoActivate = 0x08000000;
     private const int WsExToolWindow = 0x00000080;
     private const int CardWidth = 348;
-    private const int BodyWidth = CardWidth - 40;
+    private const int SideMargin = 20;
 
     private readonly string _bodyKey;
     private readonly Label _body;
@@ -33,12 +33,10 @@ internal sealed class TrialEngagementCardForm : DarkCardForm
         MinimumSize = new Size(CardWidth, 150);
         StartPosition = FormStartPosition.Manual;
 
+        // Placed by LayoutCard, which measures the wrapped text itself.
         _body = new Label
         {
-            AutoSize = true,
-            Dock = DockStyle.Top,
-            MaximumSize = new Size(BodyWidth, 0),
-            Padding = new Padding(20, 14, 20, 8),
+            AutoSize = false,
             ForeColor = DarkTheme.TextPrimary,
             Font = DarkTheme.HelpFont,
             BackColor = Color.Transparent,
@@ -46,13 +44,7 @@ internal sealed class TrialEngagementCardForm : DarkCardForm
 
         if (ratio is { } value)
         {
-            _bar = new UsageBar
-            {
-                Dock = DockStyle.Top,
-                Height = 8,
-                Ratio = Math.Max(0, Math.Min(1, value)),
-                Margin = Padding.Empty,
-            };
+            _bar = new UsageBar { Ratio = Math.Max(0, Math.Min(1, value)) };
         }
 
         _gotIt = new Button
@@ -73,23 +65,10 @@ internal sealed class TrialEngagementCardForm : DarkCardForm
         };
         _footer.Controls.Add(_gotIt);
 
-        // Docked controls lay out in reverse add order: the body on top, the bar under it, the
-        // footer at the bottom. The bar sits in a padded holder so it lines up with the text.
         ContentPanel.Controls.Add(_footer);
-        if (_bar != null)
-        {
-            var barHolder = new Panel
-            {
-                Dock = DockStyle.Top,
-                Height = _bar.Height + 8,
-                Padding = new Padding(20, 4, 20, 4),
-                BackColor = DarkTheme.Background,
-            };
-            barHolder.Controls.Add(_bar);
-            ContentPanel.Controls.Add(barHolder);
-        }
-
         ContentPanel.Controls.Add(_body);
+        if (_bar != null)
+            ContentPanel.Controls.Add(_bar);
 
         AcceptButton = _gotIt;
         ApplyTexts();
@@ -119,7 +98,7 @@ internal sealed class TrialEngagementCardForm : DarkCardForm
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        FitHeight();
+        LayoutCard();
         PositionNearTray();
     }
 
@@ -128,13 +107,28 @@ internal sealed class TrialEngagementCardForm : DarkCardForm
         CardTitle = AppBranding.Name;
         _body.Text = Lang.T(_bodyKey);
         _gotIt.Text = Lang.T("ai_accuracy_notice_ok");
+        if (IsHandleCreated)
+            LayoutCard();
     }
 
-    private void FitHeight()
+    /// <summary>
+    /// The text at the top, wrapped to the card's width, the bar under it and the footer at the
+    /// bottom; the card's height follows the text.
+    /// </summary>
+    private void LayoutCard()
     {
+        var width = ContentPanel.ClientSize.Width - 2 * SideMargin;
+        var textHeight = TextRenderer.MeasureText(_body.Text, _body.Font, new Size(width, int.MaxValue), TextFormatFlags.WordBreak).Height;
+        _body.SetBounds(SideMargin, 16, width, textHeight);
+        var bottom = _body.Bottom + 12;
+        if (_bar != null)
+        {
+            _bar.SetBounds(SideMargin, bottom, width, 8);
+            bottom = _bar.Bottom + 12;
+        }
+
         var chrome = Height - ContentPanel.ClientSize.Height;
-        var barHeight = _bar != null ? _bar.Height + 8 : 0;
-        Height = Math.Max(MinimumSize.Height, chrome + _body.PreferredSize.Height + barHeight + _footer.Height);
+        Height = Math.Max(MinimumSize.Height, chrome + bottom + _footer.Height);
     }
 
     private void PositionNearTray()

@@ -12,7 +12,7 @@ internal sealed class UpdateNoticeCardForm : DarkCardForm
     private const int WsExNoActivate = 0x08000000;
     private const int WsExToolWindow = 0x00000080;
     private const int CardWidth = 348;
-    private const int BodyWidth = CardWidth - 40;
+    private const int SideMargin = 20;
 
     private readonly Label _body;
     private readonly Panel _footer;
@@ -27,12 +27,10 @@ internal sealed class UpdateNoticeCardForm : DarkCardForm
         MinimumSize = new Size(CardWidth, 140);
         StartPosition = FormStartPosition.Manual;
 
+        // Placed in OnLoad, which measures the wrapped text itself.
         _body = new Label
         {
-            AutoSize = true,
-            Dock = DockStyle.Top,
-            MaximumSize = new Size(BodyWidth, 0),
-            Padding = new Padding(20, 14, 20, 8),
+            AutoSize = false,
             ForeColor = DarkTheme.TextPrimary,
             Font = DarkTheme.HelpFont,
             BackColor = Color.Transparent,
@@ -58,7 +56,6 @@ internal sealed class UpdateNoticeCardForm : DarkCardForm
         };
         _footer.Controls.Add(gotIt);
 
-        // Docked controls lay out in reverse add order: the text on top, the footer at the bottom.
         ContentPanel.Controls.Add(_footer);
         ContentPanel.Controls.Add(_body);
         AcceptButton = gotIt;
@@ -79,8 +76,12 @@ internal sealed class UpdateNoticeCardForm : DarkCardForm
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
+        // The text at the top, wrapped to the card's width; the card's height follows it.
+        var width = ContentPanel.ClientSize.Width - 2 * SideMargin;
+        var textHeight = TextRenderer.MeasureText(_body.Text, _body.Font, new Size(width, int.MaxValue), TextFormatFlags.WordBreak).Height;
+        _body.SetBounds(SideMargin, 16, width, textHeight);
         var chrome = Height - ContentPanel.ClientSize.Height;
-        Height = Math.Max(MinimumSize.Height, chrome + _body.PreferredSize.Height + _footer.Height);
+        Height = Math.Max(MinimumSize.Height, chrome + _body.Bottom + 12 + _footer.Height);
         var work = Screen.FromPoint(Cursor.Position).WorkingArea;
         Location = new Point(
             Math.Max(work.Left + 12, work.Right - Width - 12),
