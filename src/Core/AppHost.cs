@@ -192,8 +192,11 @@ public sealed class AppHost : ApplicationContext
         // construction already see this host.
         Instance = this;
         Config = config;
-        // Assigning MainForm ties the message loop's lifetime to the hidden host form.
-        MainForm = _uiHost;
+        // Assigning MainForm ties the message loop's lifetime to the hidden host form. Mono's
+        // loop fires no Forms timer while its main form has never been shown, and this one never
+        // is, so there the loop runs without one and ends on Application.Exit alone.
+        if (Type.GetType("Mono.Runtime") is null)
+            MainForm = _uiHost;
 
         _overlay = new OverlayIndicatorForm(
             () => Config.Ui.Overlay,

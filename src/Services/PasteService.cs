@@ -12,6 +12,7 @@ internal static class PasteService
 {
     private const int ClipboardRetryTimes = 10;
     private const int ClipboardRetryDelayMs = 30;
+    private static readonly bool CopyOnSet = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
     /// <param name="delayMs">Wait between bringing the target to the front and sending Ctrl+V.</param>
     public static async Task PasteTextAsync(string text, int delayMs, CancellationToken ct)
@@ -27,8 +28,10 @@ internal static class PasteService
 
     /// <summary>
     /// The clipboard needs an STA thread, so the write runs on a short-lived one; copy: true keeps
-    /// the text on the clipboard after that thread ends. A clipboard held open by another program
-    /// is retried 10 times, 30 ms apart, before the error is thrown.
+    /// the text on the clipboard after that thread ends. Off Windows (Mono's X11 clipboard) the
+    /// program's own window serves the text whatever thread set it, and copy would hand it to GTK,
+    /// whose selection window nobody serves; there it is false. A clipboard held open by another
+    /// program is retried 10 times, 30 ms apart, before the error is thrown.
     /// </summary>
     public static Task SetClipboardTextAsync(string text)
     {
@@ -37,7 +40,7 @@ internal static class PasteService
         {
             try
             {
-                Forms.Clipboard.SetDataObject(text, true, ClipboardRetryTimes, ClipboardRetryDelayMs);
+                Forms.Clipboard.SetDataObject(text, CopyOnSet, ClipboardRetryTimes, ClipboardRetryDelayMs);
                 tcs.SetResult(true);
             }
             catch (Exception ex)

@@ -301,7 +301,9 @@ public sealed class PipelineRunner
             text = RawSpeechFillerCleanup.Apply(text, RefinePrompts.NormalizeLanguage(asrLanguage));
         }
 
-        return DictationLanguageFixups.Apply(text, asrLanguage, style, enableGeminate);
+        text = DictationLanguageFixups.Apply(text, asrLanguage, style, enableGeminate);
+        // User dictionary entries run last, as on the refine and cloud paths.
+        return UserDictionary.Apply(text, RefinePrompts.NormalizeLanguage(asrLanguage));
     }
 
     private static Task SaveLastResultAsync(

@@ -43,6 +43,7 @@ internal sealed class ReferralForm : DarkCardForm
         _linkBox = new TextBox
         {
             ReadOnly = true,
+            TabStop = false,
             Width = 300,
             Margin = new Padding(0, 4, 8, 0),
             BackColor = DarkTheme.SurfaceElevated,

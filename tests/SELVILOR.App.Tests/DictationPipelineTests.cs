@@ -1,14 +1,16 @@
 using System.Diagnostics;
 using NAudio.Wave;
 using SELVILOR.App.Config;
+using SELVILOR.App.Localization;
 using SELVILOR.App.Services;
 
 namespace SELVILOR.App.Tests;
 
 /// <summary>
-/// The recording → transcription path on generated WAVs: durations and levels, the hallucination
-/// rules, and WhisperRunner against the stand-in engine (stubs/whisper-cli, built here when its
-/// exe is missing). Each test has its own data root, since the runner and the log write there.
+/// The recording → transcription → delivery path on generated WAVs: durations and levels, the
+/// hallucination rules, WhisperRunner and PipelineRunner (with redo and re-paste) against the
+/// stand-in engine (stubs/whisper-cli, built here when its exe is missing). Each test has its own
+/// data root, since the runner, the stores and the log write there.
 /// </summary>
 [Collection("DataRoot")]
 public sealed class DictationPipelineTests : IDisposable
@@ -112,6 +114,70 @@ public sealed class DictationPipelineTests : IDisposable
 
         Assert.Equal(transcript, speech);
         Assert.Equal("", silence);
+    }
+
+    private static readonly ProfileHotkeyBinding HuProfile = new() { Id = CloudLightModes.DictateHu, AsrLanguage = "hu" };
+
+    [Fact]
+    public async Task Speech_is_delivered_with_the_fixups_and_the_dictionary_on_the_clipboard_and_as_the_last_result()
+    {
+        Environment.SetEnvironmentVariable("SELVILOR_WHISPER_STUB_TEXT", "Azt mondta hogy mégegyszer jön a szelvilor.");
+        UserDictionary.Save([new UserDictionaryEntry { From = "szelvilor", To = "SELVILOR", Match = "whole_word", Case = "smart", Language = "all" }]);
+
+        await new PipelineRunner().RunAsync(HuProfile, Wav("speech.wav", (0.5, 0f), (2.0, 0.5f), (0.5, 0f)), LocalWhisperConfig(), null, CancellationToken.None);
+
+        const string expected = "Azt mondta, hogy még egyszer jön a SELVILOR.";
+        Assert.Equal(expected, ClipboardText());
+        var last = LastDictationResultStore.TryLoad();
+        Assert.Equal((expected, "dictate_hu", "none"), (last!.Text, last.ProfileId, last.AiBackend));
+    }
+
+    [Fact]
+    public async Task Silence_gives_the_empty_transcript_message_and_no_last_result()
+    {
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            new PipelineRunner().RunAsync(HuProfile, Wav("silence.wav", (2.0, 0f)), LocalWhisperConfig(), null, CancellationToken.None));
+
+        Assert.Equal(Lang.T("error_empty_transcript"), error.Message);
+        Assert.False(LastDictationResultStore.HasContent());
+    }
+
+    [Fact]
+    public async Task Redo_runs_the_kept_recording_again_and_repaste_puts_the_last_text_back_on_the_clipboard()
+    {
+        Environment.SetEnvironmentVariable("SELVILOR_WHISPER_STUB_TEXT", "Hello there.");
+        var config = LocalWhisperConfig();
+        var en = new ProfileHotkeyBinding { Id = CloudLightModes.DictateEn, AsrLanguage = "en" };
+        await new PipelineRunner().RunAsync(HuProfile, Wav("session.wav", (2.0, 0.5f)), config, null, CancellationToken.None);
+        // As SessionManager does after each fresh recording.
+        LastRecordingStore.Keep(Path.Combine(_temp, "session.wav"), config.Output.KeepLastRecording);
+
+        Assert.Null(RedoAvailability.Check(config, out var recording));
+        await new PipelineRunner().RunAsync(en, recording!.WavPath, config, null, CancellationToken.None);
+        Assert.Equal("dictate_en", LastDictationResultStore.TryLoad()!.ProfileId);
+
+        await PasteService.SetClipboardTextAsync("something else");
+        await LastDictationActions.RepasteAsync(config);
+        Assert.Equal("Hello there.", ClipboardText());
+    }
+
+    /// <summary>The stand-in engine under the local Whisper profile (not cloud light), no AI step, no Hunspell pass.</summary>
+    private AppConfig LocalWhisperConfig()
+    {
+        var config = StandInEngineConfig();
+        config.Engine.Asr.Performance.SpeedProfile = WhisperProfileDefaults.Accurate;
+        config.Output.GeminateCorrectionEnabled = false;
+        return config;
+    }
+
+    private static string ClipboardText()
+    {
+        string text = "";
+        var thread = new Thread(() => text = Clipboard.GetText());
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        return text;
     }
 
     /// <summary>The stand-in engine by its absolute path and an empty model file where the runner looks for it.</summary>
