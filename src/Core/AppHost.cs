@@ -2491,6 +2491,17 @@ public sealed class AppHost : ApplicationContext
     /// </summary>
     private void OnConfigSaved(AppConfig config)
     {
+        // The bar's place, presence and dictation mode are set on the bar, not in the form, whose
+        // copy holds them as they were when it opened; the running values are kept, so a save
+        // does not move the bar back or undo a mode picked meanwhile.
+        var bar = Config.Ui.Overlay;
+        config.Ui.Overlay.UseCustomPosition = bar.UseCustomPosition;
+        config.Ui.Overlay.Left = bar.Left;
+        config.Ui.Overlay.Top = bar.Top;
+        config.Ui.Overlay.PresenceMode = bar.PresenceMode;
+        config.Ui.Overlay.TaskbarCollapsed = bar.TaskbarCollapsed;
+        config.Output.LastDictationMode = Config.Output.LastDictationMode;
+        AiFeature.EnsureTranslateReadyForProfile(config, config.Output.LastDictationMode);
         var localModelChanged = !string.Equals(
             Config.Ai.LocalModel,
             config.Ai.LocalModel,

@@ -1447,6 +1447,7 @@ public sealed class SettingsForm : DarkCardForm
     private void ApplyLanguage()
     {
         Text = Lang.T("settings_title");
+        CardTitle = Text;
         if (_saveBtn != null)
             _saveBtn.Text = Lang.T("settings_save");
         if (_cancelBtn != null)
@@ -1494,7 +1495,9 @@ public sealed class SettingsForm : DarkCardForm
         if (_localModelBox != null)
         {
             // Repopulated because the item texts come from Lang at display time. The selection is
-            // then restored under suppression.
+            // then restored under suppression. The repopulate itself changes the selection too, so
+            // it is suppressed as well (RefreshLocalModelSelection clears the flag again).
+            _suppressPerfOverride = true;
             PopulateLocalModelCombo(_localModelBox);
             RefreshLocalModelSelection();
         }
@@ -1579,6 +1582,8 @@ public sealed class SettingsForm : DarkCardForm
         var brand = new BrandingBadge();
         host.Controls.Add(brand, 1, 0);
         host.SetRowSpan(brand, 2);
+        // Mono does not grow spanned rows to fit the badge and would cut off its version line.
+        host.MinimumSize = new Size(0, brand.Height + brand.Margin.Vertical);
 
         langPicker.Margin = new Padding(0, 8, 0, 0);
         langPicker.Anchor = AnchorStyles.Top | AnchorStyles.Left;
