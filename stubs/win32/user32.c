@@ -4,6 +4,7 @@
  * here off Windows (App.config); every other user32 call keeps going to NativeMethods and its
  * idle-desktop fallback (stubs/desktop). It answers as a desktop without those features would:
  * no system menu, no native move loop, no sizing border. Built by the program's build with gcc.
+ * It also holds kernel32's SetErrorMode (NativeErrorMode, around llama-server --list-devices).
  */
 #include <stdint.h>
 
@@ -23,3 +24,6 @@ handle SendMessage(handle window, int message, handle wparam, handle lparam)
     (void)window; (void)message; (void)wparam; (void)lparam;
     return 0;
 }
+
+/* kernel32: no critical-error dialogs exist here to suppress; the previous mode was none. */
+unsigned SetErrorMode(unsigned mode) { (void)mode; return 0; }

@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using NAudio.Wave;
 using SELVILOR.App.Config;
 using SELVILOR.App.Services;
 
@@ -6,9 +9,10 @@ namespace SELVILOR.App.Tests;
 
 /// <summary>
 /// The AI steps' rules: joining streamed pieces, the translate guard, the profanity cleanup and the
-/// English fixups, and LocalLlmChatClient against the stand-in llama-server (stubs/llama-server,
-/// built here when its exe is missing). Each test has its own data root, since the client starts
-/// the server from its engines folder and the log writes there.
+/// English fixups, LocalLlmChatClient against the stand-in llama-server (stubs/llama-server,
+/// built here when its exe is missing), and PipelineRunner with the stand-in engines: a local
+/// refine, and Privacy keeping the cloud steps from being called. Each test has its own data root,
+/// since the client starts the server from its engines folder and the log writes there.
 /// </summary>
 [Collection("DataRoot")]
 public sealed class AiStepsTests : IDisposable
@@ -25,6 +29,7 @@ public sealed class AiStepsTests : IDisposable
     public void Dispose()
     {
         LocalLlmChatClient.ResetShared();
+        Environment.SetEnvironmentVariable("SELVILOR_WHISPER_STUB_TEXT", null);
         DataRootSettings.Store = _savedStore;
         if (Directory.Exists(_temp))
             Directory.Delete(_temp, recursive: true);
@@ -89,9 +94,7 @@ public sealed class AiStepsTests : IDisposable
     {
         var config = new AppConfig();
         config.Ai.Backend = AiBackendMode.Local;
-        var engines = LocalLlmBootstrap.EnginesDir;
-        Directory.CreateDirectory(engines);
-        File.Copy(StandInLlamaServer(), Path.Combine(engines, "llama-server.exe"), overwrite: true);
+        InstallStandInLlamaServer();
         Directory.CreateDirectory(AppPaths.Models);
         File.WriteAllBytes(LocalLlmModelCatalog.GetModelPath(config), Array.Empty<byte>());
 
@@ -112,22 +115,148 @@ public sealed class AiStepsTests : IDisposable
         Assert.True(LocalLlmChatClient.IsSharedRunning);
     }
 
-    private static string StandInLlamaServer()
+    [Fact]
+    public async Task A_dictation_with_a_local_style_is_refined_by_the_stand_in_llama_server_and_pasted()
+    {
+        Environment.SetEnvironmentVariable("SELVILOR_WHISPER_STUB_TEXT", "szia   hogy vagy ma");
+        var config = StandInWhisperConfig();
+        config.Ai.Backend = AiBackendMode.Local;
+        config.Ai.LocalLlmOptIn = true;
+        RefinePrompts.ApplyDictationTone(config, "friendly");
+        var hw = config.Engine.Hardware;
+        (hw.DetectedTier, hw.LocalAiBenchTier, hw.WhisperGpuProbeOk, hw.RuntimeProfile, hw.LastProbeUtc) =
+            ("strong", "strong", true, "dedicated", DateTimeOffset.UtcNow);
+        InstallStandInLlamaServer();
+        // The program only checks the model's size: a sparse file of the catalog's minimum.
+        Directory.CreateDirectory(AppPaths.Models);
+        using (var model = File.Create(LocalLlmModelCatalog.GetModelPath(config)))
+            model.SetLength(LocalLlmModelCatalog.GetDefinition(config.Ai.LocalModel).MinBytes);
+        Assert.True(LocalLlmWarmRules.IsLocalLlmEnabled(config));
+
+        await new PipelineRunner().RunAsync(HuProfile, SpeechWav(), config, null, CancellationToken.None);
+
+        Assert.True(LocalLlmChatClient.IsModelLoaded(config.Ai.LocalModel));
+        var last = LastDictationResultStore.TryLoad()!;
+        Assert.Equal(("Szia, hogy vagy ma.", "local"), (last.Text, last.AiBackend));
+        Assert.Equal(last.Text, ClipboardText());
+    }
+
+    [Fact]
+    public async Task Privacy_keeps_cloud_light_and_the_cloud_translation_from_being_called()
+    {
+        Environment.SetEnvironmentVariable("SELVILOR_WHISPER_STUB_TEXT", "Szia, hogy vagy?");
+        var calls = 0;
+        using var server = new HttpListener();
+        var port = FreePort();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var ctx = await server.GetContextAsync();
+                Interlocked.Increment(ref calls);
+                ctx.Response.Close();
+            }
+        });
+        // Behind the licence gate: a key the test stores, so only Privacy stands between the
+        // steps and the server.
+        UserLicenseStore.SaveKey("TEST-KEY");
+        var config = StandInWhisperConfig();
+        config.Api.BaseUrl = $"http://127.0.0.1:{port}";
+        config.Output.ActiveContextPresetId = "privacy";
+        var wav = SpeechWav();
+
+        config.Engine.Asr.Performance.SpeedProfile = WhisperProfileDefaults.CloudLight;
+        await Assert.ThrowsAsync<PrivacyCloudBlockedException>(
+            () => new PipelineRunner().RunAsync(HuProfile, wav, config, null, CancellationToken.None));
+
+        // The translation needs the cloud here (no local AI): the transcript is pasted with a notice.
+        config.Engine.Asr.Performance.SpeedProfile = WhisperProfileDefaults.Accurate;
+        var runner = new PipelineRunner();
+        var notices = new List<string>();
+        runner.UserNotice += notices.Add;
+        var translate = new ProfileHotkeyBinding { Id = CloudLightModes.TranslateHuEn, AsrLanguage = "hu" };
+        await runner.RunAsync(translate, wav, config, null, CancellationToken.None, silenceAlreadyTrimmed: true);
+
+        Assert.Single(notices);
+        Assert.Equal("Szia, hogy vagy?", LastDictationResultStore.TryLoad()!.Text);
+        Assert.Equal(0, calls);
+    }
+
+    private static readonly ProfileHotkeyBinding HuProfile = new() { Id = CloudLightModes.DictateHu, AsrLanguage = "hu" };
+
+    /// <summary>The stand-in whisper-cli with an empty model where the runner looks, local Whisper, no Hunspell pass.</summary>
+    private static AppConfig StandInWhisperConfig()
+    {
+        var config = new AppConfig();
+        var models = Path.Combine(AppPaths.DataRoot, "whisper-models");
+        Directory.CreateDirectory(models);
+        File.WriteAllBytes(Path.Combine(models, $"ggml-{config.Engine.Asr.Model}.bin"), Array.Empty<byte>());
+        config.Engine.Asr.ModelsDir = models;
+        config.Engine.Asr.WhisperCli = Path.Combine(StandInOutput("whisper-cli"), "whisper-cli.exe");
+        config.Engine.Asr.Performance.SpeedProfile = WhisperProfileDefaults.Accurate;
+        config.Output.GeminateCorrectionEnabled = false;
+        return config;
+    }
+
+    /// <summary>Two seconds of a 220 Hz tone, which the stand-in whisper-cli hears as speech.</summary>
+    private static string SpeechWav()
+    {
+        var path = Path.Combine(AppPaths.DataRoot, "speech.wav");
+        using var writer = new WaveFileWriter(path, new WaveFormat(16000, 16, 1));
+        var samples = Enumerable.Range(0, 32000).Select(i => 0.5f * (float)Math.Sin(2 * Math.PI * 220 * i / 16000)).ToArray();
+        writer.WriteSamples(samples, 0, samples.Length);
+        return path;
+    }
+
+    private static string ClipboardText()
+    {
+        var text = "";
+        var thread = new Thread(() => text = Clipboard.GetText());
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        return text;
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    /// <summary>The stand-in engine's exe and its llama-server-impl.dll, into the data root's engines folder.</summary>
+    private static void InstallStandInLlamaServer()
+    {
+        var engines = LocalLlmBootstrap.EnginesDir;
+        Directory.CreateDirectory(engines);
+        var output = StandInOutput("llama-server");
+        foreach (var file in Directory.GetFiles(output, "*.exe").Concat(Directory.GetFiles(output, "*.dll")))
+            File.Copy(file, Path.Combine(engines, Path.GetFileName(file)), overwrite: true);
+    }
+
+    /// <summary>The build output of a stand-in under stubs/, built here when its exe is missing.</summary>
+    internal static string StandInOutput(string name)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "SELVILOR.App.csproj")))
             dir = dir.Parent;
         Assert.NotNull(dir);
 
-        var project = Path.Combine(dir!.FullName, "stubs", "llama-server");
-        var exe = Path.Combine(project, "bin", "Debug", "net48", "llama-server.exe");
+        var project = Path.Combine(dir!.FullName, "stubs", name);
+        var output = Path.Combine(project, "bin", "Debug", "net48");
+        var exe = Path.Combine(output, name + ".exe");
         if (!File.Exists(exe))
         {
             using var build = Process.Start(new ProcessStartInfo("dotnet", $"build \"{project}\" -nologo -v q") { UseShellExecute = false })!;
             build.WaitForExit();
         }
 
-        Assert.True(File.Exists(exe), "stand-in llama-server not built: " + exe);
-        return exe;
+        Assert.True(File.Exists(exe), "stand-in not built: " + exe);
+        return output;
     }
 }

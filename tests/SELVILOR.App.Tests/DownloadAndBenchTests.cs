@@ -141,6 +141,65 @@ public sealed class DownloadAndBenchTests : IDisposable
     }
 
     [Fact]
+    public async Task The_stand_in_engine_bundle_installs_and_the_gemma_phase_measures_through_it()
+    {
+        // The bundle as the build lays it: the launcher exe and llama-server-impl.dll, which passes
+        // the installer's size floor by its content.
+        var bundle = Path.Combine(_temp, "bundle");
+        Directory.CreateDirectory(EngineBundle.LlamaDir(bundle));
+        var output = AiStepsTests.StandInOutput("llama-server");
+        foreach (var file in Directory.GetFiles(output, "*.exe").Concat(Directory.GetFiles(output, "*.dll")))
+            File.Copy(file, Path.Combine(EngineBundle.LlamaDir(bundle), Path.GetFileName(file)));
+        await LlamaBundleInstaller.EnsureAsync(LocalLlmBootstrap.EnginesDir, bundle, preferVulkan: false, vcRuntimeDir: _temp);
+        Assert.True(LocalLlmBootstrap.IsEngineReady());
+
+        var config = new AppConfig();
+        config.Ai.LocalLlmOptIn = true;
+        config.Engine.Hardware.WhisperGpuProbeOk = true;
+        Directory.CreateDirectory(AppPaths.Models);
+        using (var model = File.Create(LocalLlmModelCatalog.GetModelPath(config)))
+            model.SetLength(LocalLlmModelCatalog.GetDefinition(config.Ai.LocalModel).MinBytes);
+
+        // llama-server -m <model>: /health, then one answer whose usage counts its tokens.
+        var bench = await HardwareBenchService.CompletePendingGemmaBenchAsync(config);
+
+        Assert.Equal((true, true, "strong"), (bench.IsComplete, bench.LocalAiOk, bench.Tier));
+    }
+
+    [Fact]
+    public void Suggestions_apply_once_per_tier_suggest_no_cloud_under_privacy_and_skip_a_user_override()
+    {
+        var config = new AppConfig();
+        config.Ai.Backend = "local";
+        config.Engine.Asr.Performance.SpeedProfile = "accurate";
+        Assert.True(HardwareSuggestionService.ApplyForTierOnce(config, "weak"));
+        Assert.Equal(("cloud", "cloud_light", "cpu", "weak"),
+            (config.Ai.Backend, config.Engine.Asr.Performance.SpeedProfile, config.Engine.Asr.Backend,
+                config.Engine.Hardware.SuggestionsAppliedForTier));
+
+        // The same tier again changes nothing.
+        config.Ai.Backend = "local";
+        Assert.False(HardwareSuggestionService.ApplyForTierOnce(config, "weak"));
+        Assert.Equal("local", config.Ai.Backend);
+        Assert.False(HardwareSuggestionService.ApplyForTierOnce(config, "unknown"));
+
+        // Under Privacy no cloud transcription is suggested; the threads still follow the tier.
+        var privacy = new AppConfig();
+        privacy.Output.ActiveContextPresetId = "privacy";
+        privacy.Engine.Asr.Performance.SpeedProfile = "accurate";
+        HardwareSuggestionService.ApplyForTier(privacy, "strong");
+        Assert.Equal(("accurate", 75), (privacy.Engine.Asr.Performance.SpeedProfile, privacy.Engine.Asr.Performance.ThreadPercent));
+
+        // A user who overrode the suggestions keeps their settings after a new bench.
+        var overridden = new AppConfig();
+        overridden.Engine.Hardware.UserOverrodeSuggestions = true;
+        overridden.Ai.Backend = "local";
+        HardwareProbeService.StoreBenchResult(overridden, new HardwareBenchService.BenchResult(false, false, null, false, IsComplete: true));
+        Assert.Equal(("weak", "local"), (overridden.Engine.Hardware.DetectedTier, overridden.Ai.Backend));
+        Assert.Null(overridden.Engine.Hardware.SuggestionsAppliedForTier);
+    }
+
+    [Fact]
     public async Task Bootstrap_progress_spreads_the_planned_steps_by_size_and_only_completion_reaches_100()
     {
         var percents = new List<int>();
