@@ -33,11 +33,12 @@ public sealed class LegalAcceptanceForm : DarkCardForm
         MinimumSize = new Size(540, 548);
         DemandsForeground = true;
 
+        // The intro's height is measured in OnLoad and on a language change rather than
+        // auto-sized: Mono's AutoSize label wraps at MaximumSize without the padding, so it comes
+        // out a line short.
         _intro = new Label
         {
-            AutoSize = true,
             Dock = DockStyle.Top,
-            MaximumSize = new Size(536, 0),
             Padding = new Padding(20, 16, 20, 12),
             Text = Lang.T("legal_accept_intro"),
             ForeColor = DarkTheme.TextMuted,
@@ -222,6 +223,23 @@ public sealed class LegalAcceptanceForm : DarkCardForm
     {
         CardTitle = Lang.T("legal_accept_title");
         ApplyTexts();
+        FitIntro();
+    }
+
+    protected override void OnLoad(EventArgs e)
+    {
+        base.OnLoad(e);
+        FitIntro();
+    }
+
+    private void FitIntro()
+    {
+        var text = TextRenderer.MeasureText(
+            _intro.Text,
+            _intro.Font,
+            new Size(ContentPanel.ClientSize.Width - _intro.Padding.Horizontal, int.MaxValue),
+            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl);
+        _intro.Height = text.Height + _intro.Padding.Vertical;
     }
 
     /// <summary>

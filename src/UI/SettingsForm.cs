@@ -1492,6 +1492,10 @@ public sealed class SettingsForm : DarkCardForm
         UpdateLegalSection();
         UpdateHardwareTierLabel();
         RefreshCloudModelSelection();
+        // The auto entry's text comes from Lang, so the items are rebuilt; the selection follows
+        // the working copy.
+        if (_overlayScaleBox != null)
+            PopulateOverlayScaleCombo(_overlayScaleBox);
         if (_localModelBox != null)
         {
             // Repopulated because the item texts come from Lang at display time. The selection is

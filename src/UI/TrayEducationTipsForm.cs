@@ -25,9 +25,10 @@ internal sealed class TrayEducationTipsForm : DarkCardForm
         ShowInTaskbar = false;
         AllowNativeResize = true;
 
+        // The intro's height is set in FitWrapWidths rather than auto-sized: Mono's AutoSize label
+        // wraps at MaximumSize without the padding, so it comes out a line short.
         _intro = new Label
         {
-            AutoSize = true,
             Dock = DockStyle.Top,
             Padding = new Padding(20, 16, 20, 12),
             ForeColor = DarkTheme.TextMuted,
@@ -236,7 +237,11 @@ internal sealed class TrayEducationTipsForm : DarkCardForm
         int scrollbar = SystemInformation.VerticalScrollBarWidth + 16 + _scroll.Padding.Horizontal;
         const int minCard = 200;
         int cardWidth = Math.Max(minCard, _scroll.ClientSize.Width - scrollbar);
-        _intro.MaximumSize = new Size(Math.Max(200, Width - 80), 0);
+        _intro.Height = TextRenderer.MeasureText(
+            _intro.Text,
+            _intro.Font,
+            new Size(Math.Max(200, ContentPanel.ClientSize.Width - _intro.Padding.Horizontal), int.MaxValue),
+            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height + _intro.Padding.Vertical;
         // The stack is at least as wide as the padded client area and 8 px wider than a card, to
         // cover the card's right margin.
         _stack.Width = Math.Max(
