@@ -15,24 +15,13 @@ namespace SELVILOR.App.Tests;
 /// since the client starts the server from its engines folder and the log writes there.
 /// </summary>
 [Collection("DataRoot")]
-public sealed class AiStepsTests : IDisposable
+public sealed class AiStepsTests : TempDataRoot
 {
-    private readonly IDataRootStore _savedStore = DataRootSettings.Store;
-    private readonly string _temp = Path.Combine(Path.GetTempPath(), "selvilor-tests-" + Guid.NewGuid().ToString("N"));
-
-    public AiStepsTests()
-    {
-        DataRootSettings.Store = new DataRootSettings.PointerFileStore(Path.Combine(_temp, "pointer", "data-root.txt"));
-        AppPaths.ConfigureDataRoot(Path.Combine(_temp, "data"));
-    }
-
-    public void Dispose()
+    public override void Dispose()
     {
         LocalLlmChatClient.ResetShared();
         Environment.SetEnvironmentVariable("SELVILOR_WHISPER_STUB_TEXT", null);
-        DataRootSettings.Store = _savedStore;
-        if (Directory.Exists(_temp))
-            Directory.Delete(_temp, recursive: true);
+        base.Dispose();
     }
 
     [Fact]

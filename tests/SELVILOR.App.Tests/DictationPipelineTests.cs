@@ -13,25 +13,14 @@ namespace SELVILOR.App.Tests;
 /// data root, since the runner, the stores and the log write there.
 /// </summary>
 [Collection("DataRoot")]
-public sealed class DictationPipelineTests : IDisposable
+public sealed class DictationPipelineTests : TempDataRoot
 {
     private const int Rate = 16000;
 
-    private readonly IDataRootStore _savedStore = DataRootSettings.Store;
-    private readonly string _temp = Path.Combine(Path.GetTempPath(), "selvilor-tests-" + Guid.NewGuid().ToString("N"));
-
-    public DictationPipelineTests()
+    public override void Dispose()
     {
-        DataRootSettings.Store = new DataRootSettings.PointerFileStore(Path.Combine(_temp, "pointer", "data-root.txt"));
-        AppPaths.ConfigureDataRoot(Path.Combine(_temp, "data"));
-    }
-
-    public void Dispose()
-    {
-        DataRootSettings.Store = _savedStore;
         Environment.SetEnvironmentVariable("SELVILOR_WHISPER_STUB_TEXT", null);
-        if (Directory.Exists(_temp))
-            Directory.Delete(_temp, recursive: true);
+        base.Dispose();
     }
 
     [Fact]

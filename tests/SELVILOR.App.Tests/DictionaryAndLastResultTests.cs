@@ -12,24 +12,8 @@ namespace SELVILOR.App.Tests;
 /// its own data root, where the dictionary file lives.
 /// </summary>
 [Collection("DataRoot")]
-public sealed class DictionaryAndLastResultTests : IDisposable
+public sealed class DictionaryAndLastResultTests : TempDataRoot
 {
-    private readonly IDataRootStore _savedStore = DataRootSettings.Store;
-    private readonly string _temp = Path.Combine(Path.GetTempPath(), "selvilor-tests-" + Guid.NewGuid().ToString("N"));
-
-    public DictionaryAndLastResultTests()
-    {
-        DataRootSettings.Store = new DataRootSettings.PointerFileStore(Path.Combine(_temp, "pointer", "data-root.txt"));
-        AppPaths.ConfigureDataRoot(Path.Combine(_temp, "data"));
-    }
-
-    public void Dispose()
-    {
-        DataRootSettings.Store = _savedStore;
-        if (Directory.Exists(_temp))
-            Directory.Delete(_temp, recursive: true);
-    }
-
     private static UserDictionaryEntry Entry(string from, string to, string match = "whole_word", string caseMode = "smart", string language = "all")
         => new() { From = from, To = to, Match = match, Case = caseMode, Language = language };
 

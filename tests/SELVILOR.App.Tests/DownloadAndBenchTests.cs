@@ -16,22 +16,10 @@ namespace SELVILOR.App.Tests;
 /// temp folder, as in DataRootTests, hence the collection.
 /// </summary>
 [Collection("DataRoot")]
-public sealed class DownloadAndBenchTests : IDisposable
+public sealed class DownloadAndBenchTests : TempDataRoot
 {
-    private readonly IDataRootStore _savedStore = DataRootSettings.Store;
-    private readonly string _temp = Path.Combine(Path.GetTempPath(), "selvilor-download-" + Guid.NewGuid().ToString("N"));
-
-    public DownloadAndBenchTests()
+    public DownloadAndBenchTests() : base("root")
     {
-        DataRootSettings.Store = new DataRootSettings.PointerFileStore(Path.Combine(_temp, "pointer", "data-root.txt"));
-        AppPaths.ConfigureDataRoot(Path.Combine(_temp, "root"));
-    }
-
-    public void Dispose()
-    {
-        DataRootSettings.Store = _savedStore;
-        if (Directory.Exists(_temp))
-            Directory.Delete(_temp, recursive: true);
     }
 
     [Fact]

@@ -80,10 +80,8 @@ public sealed class VendorServerFixture : IDisposable
 /// and against answers a test sets. Each test has its own data root, so its own licence file.
 /// </summary>
 [Collection("DataRoot")]
-public sealed class LicenceTests : IDisposable, IClassFixture<VendorServerFixture>
+public sealed class LicenceTests : TempDataRoot, IClassFixture<VendorServerFixture>
 {
-    private readonly IDataRootStore _savedStore = DataRootSettings.Store;
-    private readonly string _temp = Path.Combine(Path.GetTempPath(), "selvilor-tests-" + Guid.NewGuid().ToString("N"));
     private readonly VendorServerFixture _server;
     private readonly AppConfig _config;
 
@@ -91,16 +89,7 @@ public sealed class LicenceTests : IDisposable, IClassFixture<VendorServerFixtur
     {
         _server = server;
         _server.Reset();
-        DataRootSettings.Store = new DataRootSettings.PointerFileStore(Path.Combine(_temp, "pointer", "data-root.txt"));
-        AppPaths.ConfigureDataRoot(Path.Combine(_temp, "data"));
         _config = new AppConfig { Api = { BaseUrl = server.BaseUrl } };
-    }
-
-    public void Dispose()
-    {
-        DataRootSettings.Store = _savedStore;
-        if (Directory.Exists(_temp))
-            Directory.Delete(_temp, recursive: true);
     }
 
     private static LicenseProfile TypedKey => new() { LicenseKey = "KEY-1" };

@@ -7,22 +7,10 @@ namespace SELVILOR.App.Tests;
 /// pointer file there, as in DataRootTests; both swap the same static store, hence the collection.
 /// </summary>
 [Collection("DataRoot")]
-public sealed class LocalAiRulesTests : IDisposable
+public sealed class LocalAiRulesTests : TempDataRoot
 {
-    private readonly IDataRootStore _savedStore = DataRootSettings.Store;
-    private readonly string _temp = Path.Combine(Path.GetTempPath(), "selvilor-localai-" + Guid.NewGuid().ToString("N"));
-
-    public LocalAiRulesTests()
+    public LocalAiRulesTests() : base("root")
     {
-        DataRootSettings.Store = new DataRootSettings.PointerFileStore(Path.Combine(_temp, "pointer", "data-root.txt"));
-        AppPaths.ConfigureDataRoot(Path.Combine(_temp, "root"));
-    }
-
-    public void Dispose()
-    {
-        DataRootSettings.Store = _savedStore;
-        if (Directory.Exists(_temp))
-            Directory.Delete(_temp, recursive: true);
     }
 
     /// <summary>Writes the model file with the given length (sparse, so no disk is really used).</summary>

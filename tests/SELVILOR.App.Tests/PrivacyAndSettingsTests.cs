@@ -12,22 +12,10 @@ namespace SELVILOR.App.Tests;
 /// file of the full Privacy preset and the form's profile and config files live.
 /// </summary>
 [Collection("DataRoot")]
-public sealed class PrivacyAndSettingsTests : IDisposable
+public sealed class PrivacyAndSettingsTests : TempDataRoot
 {
-    private readonly IDataRootStore _savedStore = DataRootSettings.Store;
-    private readonly string _temp = Path.Combine(Path.GetTempPath(), "selvilor-privacy-" + Guid.NewGuid().ToString("N"));
-
-    public PrivacyAndSettingsTests()
+    public PrivacyAndSettingsTests() : base("root")
     {
-        DataRootSettings.Store = new DataRootSettings.PointerFileStore(Path.Combine(_temp, "pointer", "data-root.txt"));
-        AppPaths.ConfigureDataRoot(Path.Combine(_temp, "root"));
-    }
-
-    public void Dispose()
-    {
-        DataRootSettings.Store = _savedStore;
-        if (Directory.Exists(_temp))
-            Directory.Delete(_temp, recursive: true);
     }
 
     /// <summary>A measured machine of the tier, its user on cloud-light with the friendly tone and translation on.</summary>

@@ -14,10 +14,8 @@ namespace SELVILOR.App.Tests;
 /// test has its own data root.
 /// </summary>
 [Collection("DataRoot")]
-public sealed class UpdatesAndSupportTests : IDisposable, IClassFixture<VendorServerFixture>
+public sealed class UpdatesAndSupportTests : TempDataRoot, IClassFixture<VendorServerFixture>
 {
-    private readonly IDataRootStore _savedStore = DataRootSettings.Store;
-    private readonly string _temp = Path.Combine(Path.GetTempPath(), "selvilor-tests-" + Guid.NewGuid().ToString("N"));
     private readonly VendorServerFixture _server;
     private readonly AppConfig _config;
 
@@ -25,20 +23,11 @@ public sealed class UpdatesAndSupportTests : IDisposable, IClassFixture<VendorSe
     {
         _server = server;
         _server.Reset();
-        DataRootSettings.Store = new DataRootSettings.PointerFileStore(Path.Combine(_temp, "pointer", "data-root.txt"));
-        AppPaths.ConfigureDataRoot(Path.Combine(_temp, "data"));
         _config = new AppConfig
         {
             Api = { BaseUrl = server.BaseUrl },
             Update = { FeedUrl = server.BaseUrl + "/updates/latest.json" },
         };
-    }
-
-    public void Dispose()
-    {
-        DataRootSettings.Store = _savedStore;
-        if (Directory.Exists(_temp))
-            Directory.Delete(_temp, recursive: true);
     }
 
     // ---- Updates ----
