@@ -21,7 +21,8 @@ export XDG_DATA_HOME=${SELVILOR_HOME:-$repo/.run/home}
 export MONO_IOMAP=all
 data="$XDG_DATA_HOME/GarriRa-Data"
 mkdir -p "$data/models"
-[ -f "$data/config.yaml" ] || printf 'api:\n  base_url: http://127.0.0.1:%s\n' "$port" > "$data/config.yaml"
+# The bundled template, as the program would copy it, with the server's address pointed here.
+[ -f "$data/config.yaml" ] || sed "s|base_url: .*|base_url: http://127.0.0.1:$port|" config/config.template.yaml > "$data/config.yaml"
 # The speech stand-in never reads its model; the program only checks that it is there, full size.
 [ -f "$data/models/ggml-large-v3-turbo-q8_0.bin" ] || truncate -s 800M "$data/models/ggml-large-v3-turbo-q8_0.bin"
 
