@@ -1,4 +1,3 @@
-using System.IO;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -47,30 +46,8 @@ internal static class GeminiProxyClient
             yield break;
         }
 
-        using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-        using var reader = new StreamReader(stream, Encoding.UTF8);
-        using var cancelRegistration = ct.Register(response.Dispose);
-        while (true)
+        await foreach (var data in ServerSentEvents.ReadDataAsync(response, ct).ConfigureAwait(false))
         {
-            string? line;
-            try
-            {
-                line = await reader.ReadLineAsync().ConfigureAwait(false);
-            }
-            catch (Exception) when (ct.IsCancellationRequested)
-            {
-                throw new OperationCanceledException(ct);
-            }
-
-            if (line is null)
-                break;
-            if (!line.StartsWith("data:", StringComparison.Ordinal))
-                continue;
-
-            var data = line.Substring("data:".Length).Trim();
-            if (data == "[DONE]")
-                break;
-
             var delta = ReadDelta(data, logLabel);
             if (delta.Length > 0)
                 yield return delta;

@@ -286,33 +286,10 @@ internal sealed class LocalLlmChatClient
             throw new InvalidOperationException($"llama-server chat failed: HTTP {(int)response.StatusCode} {Shorten(error)}");
         }
 
-        using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-        using var reader = new StreamReader(stream, Encoding.UTF8);
-        // A pending read does not watch the token, so cancelling closes the response under it.
-        using var cancelRegistration = ct.Register(response.Dispose);
         var filter = new LlmReasoningStreamFilter();
-        while (true)
+        await foreach (var data in ServerSentEvents.ReadDataAsync(response, ct).ConfigureAwait(false))
         {
-            string? line;
-            try
-            {
-                line = await reader.ReadLineAsync().ConfigureAwait(false);
-            }
-            catch (Exception) when (ct.IsCancellationRequested)
-            {
-                throw new OperationCanceledException(ct);
-            }
-
             ct.ThrowIfCancellationRequested();
-            if (line is null)
-                break;
-            if (!line.StartsWith("data:", StringComparison.Ordinal))
-                continue;
-
-            var data = line.Substring("data:".Length).Trim();
-            if (data == "[DONE]")
-                break;
-
             var visible = filter.Push(ReadDeltaContent(data));
             if (visible.Length > 0)
                 yield return visible;
@@ -538,7 +515,7 @@ internal sealed class LocalLlmChatClient
 
     private static string BaseUrlFor(int port) => $"http://127.0.0.1:{port}";
 
-    private static int FindFreePort()
+    internal static int FindFreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
