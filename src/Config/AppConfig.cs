@@ -107,6 +107,11 @@ public sealed class EngineConfig
 {
     public HardwareConfig Hardware { get; set; } = new();
     public AsrEngineConfig Asr { get; set; } = new();
+    /// <summary>The host the speech and local AI models are downloaded from.</summary>
+    public string ModelHost { get; set; } = "https://huggingface.co";
+
+    /// <summary>The address of a file at <paramref name="path"/> on <see cref="ModelHost"/>.</summary>
+    public string ModelUrl(string path) => ModelHost.TrimEnd('/') + "/" + path;
 }
 
 /// <summary>What the hardware probe and bench found, and what was suggested from it.</summary>

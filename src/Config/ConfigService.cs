@@ -354,6 +354,7 @@ public sealed partial class ConfigService
                     WhisperCli = dto.Engine?.Asr?.WhisperCli ?? "./engines/whisper/whisper-cli.exe",
                     Performance = MapPerf(dto.Engine?.Asr?.Performance),
                 },
+                ModelHost = string.IsNullOrWhiteSpace(dto.Engine?.ModelHost) ? new EngineConfig().ModelHost : dto.Engine!.ModelHost,
             },
             Output = new OutputConfig
             {
@@ -702,6 +703,7 @@ public sealed partial class ConfigService
                     HighProcessPriority = c.Engine.Asr.Performance.HighProcessPriority,
                 },
             },
+            ModelHost = c.Engine.ModelHost,
         },
         Output = new OutputDto
         {
@@ -896,6 +898,7 @@ public sealed partial class ConfigService
     {
         public HardwareDto? Hardware { get; set; }
         public AsrDto? Asr { get; set; }
+        public string? ModelHost { get; set; }
     }
 
     private sealed class HardwareDto

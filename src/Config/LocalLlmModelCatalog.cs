@@ -10,7 +10,7 @@ public static class LocalLlmModelCatalog
         new LocalLlmModelDefinition(
             Id: LocalLlmModelIds.Gemma3_12B_Q5,
             FileName: "gemma-3-12b-it-Q5_K_M.gguf",
-            DownloadUrl: "https://huggingface.co/unsloth/gemma-3-12b-it-GGUF/resolve/main/gemma-3-12b-it-Q5_K_M.gguf",
+            DownloadPath: "unsloth/gemma-3-12b-it-GGUF/resolve/main/gemma-3-12b-it-Q5_K_M.gguf",
             MinBytes: 8_000_000_000,
             TypicalDownloadBytes: 8_450_000_000,
             SettingsLangKey: "local_model_gemma3_12b_q5",

@@ -23,7 +23,7 @@ public static class DependencyBootstrap
 
     private static string WhisperModelFileName => "ggml-large-v3-turbo-q8_0.bin";
 
-    private static string WhisperModelUrl => "https://huggingface.co/ggerganov/whisper.cpp/resolve/main/ggml-large-v3-turbo-q8_0.bin";
+    private static string WhisperModelUrl(AppConfig config) => config.Engine.ModelUrl("ggerganov/whisper.cpp/resolve/main/ggml-large-v3-turbo-q8_0.bin");
 
     /// <summary>
     /// A complete install can still need a run when the engine must be replaced from the
@@ -198,11 +198,11 @@ public static class DependencyBootstrap
             {
                 // The size is fetched so byte progress can be scaled. The engine steps pass null
                 // instead.
-                var modelSize = await ParallelFileDownloader.TryGetContentLengthAsync(WhisperModelUrl, ct);
+                var modelSize = await ParallelFileDownloader.TryGetContentLengthAsync(WhisperModelUrl(config), ct);
                 await progress.RunStepAsync(
                     async (bytesProgress, token) =>
                     {
-                        await ParallelFileDownloader.DownloadAsync(WhisperModelUrl, whisperModelPath, bytesProgress, token);
+                        await ParallelFileDownloader.DownloadAsync(WhisperModelUrl(config), whisperModelPath, bytesProgress, token);
                         // The model name is set only after the download finished without throwing.
                         config.Engine.Asr.Model = "large-v3-turbo-q8_0";
                     },
@@ -228,9 +228,9 @@ public static class DependencyBootstrap
 
             foreach (var model in missingLlmModels)
             {
-                var size = await ParallelFileDownloader.TryGetContentLengthAsync(model.DownloadUrl, ct);
+                var size = await ParallelFileDownloader.TryGetContentLengthAsync(config.Engine.ModelUrl(model.DownloadPath), ct);
                 await progress.RunStepAsync(
-                    (bytesProgress, token) => LocalLlmBootstrap.EnsureModelByIdAsync(model.Id, bytesProgress, token),
+                    (bytesProgress, token) => LocalLlmBootstrap.EnsureModelByIdAsync(config, model.Id, bytesProgress, token),
                     size,
                     ct);
             }
@@ -335,9 +335,9 @@ public static class DependencyBootstrap
 
             if (plan.NeedsModel)
             {
-                var size = await ParallelFileDownloader.TryGetContentLengthAsync(modelDef.DownloadUrl, ct);
+                var size = await ParallelFileDownloader.TryGetContentLengthAsync(config.Engine.ModelUrl(modelDef.DownloadPath), ct);
                 await progress.RunStepAsync(
-                    (bytesProgress, token) => LocalLlmBootstrap.EnsureModelByIdAsync(modelId, bytesProgress, token),
+                    (bytesProgress, token) => LocalLlmBootstrap.EnsureModelByIdAsync(config, modelId, bytesProgress, token),
                     size,
                     ct);
             }

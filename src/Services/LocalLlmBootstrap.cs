@@ -61,16 +61,18 @@ public static class LocalLlmBootstrap
 
         string modelId = LocalLlmModelCatalog.NormalizeId(config.Ai.LocalModel);
         if (!LocalLlmModelCatalog.IsModelReady(modelId))
-            await EnsureModelAsync(modelId, bytesProgress, ct);
+            await EnsureModelAsync(config, modelId, bytesProgress, ct);
     }
 
     public static Task EnsureModelByIdAsync(
+        AppConfig config,
         string modelId,
         IProgress<long>? bytesProgress = null,
         CancellationToken ct = default)
-        => EnsureModelAsync(LocalLlmModelCatalog.NormalizeId(modelId), bytesProgress, ct);
+        => EnsureModelAsync(config, LocalLlmModelCatalog.NormalizeId(modelId), bytesProgress, ct);
 
     private static async Task EnsureModelAsync(
+        AppConfig config,
         string modelId,
         IProgress<long>? bytesProgress,
         CancellationToken ct)
@@ -85,7 +87,7 @@ public static class LocalLlmBootstrap
         TryDeleteIncompleteModel(path, def.MinBytes);
 
         AppLogger.Info("Local LLM: downloading " + def.FileName + "…");
-        await DownloadModelAsync(def.DownloadUrl, path, bytesProgress, ct).ConfigureAwait(false);
+        await DownloadModelAsync(config.Engine.ModelUrl(def.DownloadPath), path, bytesProgress, ct).ConfigureAwait(false);
 
         // Readiness is checked again, because the download finishing without an error does not
         // prove the file is complete.

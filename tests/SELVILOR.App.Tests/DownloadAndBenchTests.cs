@@ -57,6 +57,26 @@ public sealed class DownloadAndBenchTests : TempDataRoot
     }
 
     [Fact]
+    public async Task The_local_model_comes_from_the_configured_model_host_and_a_file_under_its_floor_is_refused()
+    {
+        var paths = new ConcurrentQueue<string>();
+        var content = RandomBytes(2 << 20);
+        using var server = new LoopbackServer(ctx =>
+        {
+            paths.Enqueue(ctx.Request.Url.AbsolutePath);
+            ServeRanges(ctx, content, new ConcurrentQueue<string>(), shortBodies: false);
+        });
+        var config = new AppConfig();
+        config.Engine.ModelHost = server.Url.Replace("model.bin", "");
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => LocalLlmBootstrap.EnsureModelByIdAsync(config, config.Ai.LocalModel));
+
+        Assert.NotEmpty(paths);
+        Assert.All(paths, path => Assert.Equal("/" + LocalLlmModelCatalog.GetDefinition(config.Ai.LocalModel).DownloadPath, path));
+        Assert.False(LocalLlmModelCatalog.IsModelReady(config));
+    }
+
+    [Fact]
     public async Task A_failing_status_is_refused_and_gives_no_size()
     {
         using var server = new LoopbackServer(ctx => ctx.Response.StatusCode = 404);
