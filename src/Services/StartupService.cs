@@ -42,7 +42,8 @@ public static class StartupService
 
         // Quoted so paths containing spaces are run as a single executable path.
         var command = $"\"{exePath}\"";
-        using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, true)
+        // Every Windows has the Run key; it is created where it is missing (Mono's registry).
+        using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath)
                         ?? throw new InvalidOperationException("Nem sikerült megnyitni a Run registry kulcsot.");
 
         key.SetValue(RegistryValueName, command);

@@ -30,10 +30,10 @@ internal static class TranslateOutputGuard
     private const string HungarianLetters = "áéíóöőúüű";
 
     /// <summary>
-    /// Hungarian when at least a quarter of the words are common Hungarian words, or a third carry
-    /// Hungarian accents, with at least two such words (or every word of a one-word answer). The
-    /// thresholds leave room for the Hungarian names an English translation keeps ("Mr. Szabó",
-    /// "Dóri").
+    /// Hungarian when at least a quarter of the words are Hungarian (a common Hungarian word or one
+    /// with Hungarian accents, each counted once), with at least two such words (or every word of a
+    /// one-word answer). The threshold leaves room for the Hungarian names an English translation
+    /// keeps ("Mr. Szabó", "Dóri").
     /// </summary>
     public static bool LooksLikeHungarianOutput(string? text)
     {
@@ -45,10 +45,9 @@ internal static class TranslateOutputGuard
             return false;
 
         var needed = Math.Min(2, words.Count);
-        var common = words.Count(HungarianWords.Contains);
-        var accented = words.Count(w => w.ToLowerInvariant().IndexOfAny(HungarianLetters.ToCharArray()) >= 0);
-        return (common >= needed && common * 4 >= words.Count)
-            || (accented >= needed && accented * 3 >= words.Count);
+        var hungarian = words.Count(w =>
+            HungarianWords.Contains(w) || w.ToLowerInvariant().IndexOfAny(HungarianLetters.ToCharArray()) >= 0);
+        return hungarian >= needed && hungarian * 4 >= words.Count;
     }
 
     /// <summary>Throws when the text looks Hungarian; any other text passes.</summary>

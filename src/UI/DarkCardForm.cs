@@ -592,6 +592,8 @@ internal sealed class DarkTitleBar : Panel
             TextAlign = ContentAlignment.MiddleLeft,
             Padding = new Padding(12, 0, 0, 0),
             BackColor = Color.Transparent,
+            // A title shows as written: "Help & Feedback" keeps its "&".
+            UseMnemonic = false,
         };
         _title.MouseDown += OnDragStart;
         _close = new DarkCloseButton { Dock = DockStyle.Right, Width = 42 };

@@ -135,6 +135,9 @@ internal sealed class DictationResultPanel : DarkCardForm
         };
 
         _text.ContextMenuStrip = BuildTextContextMenu();
+        // Mono's TextBox keeps a menu of its own, shown before ContextMenuStrip until it is cleared;
+        // on Windows there is none, so this changes nothing there.
+        _text.ContextMenu = null;
         _text.TextChanged += (_, _) => OnTextChanged();
         textShell.Controls.Add(_text);
         textPanel.Controls.Add(textShell);

@@ -41,9 +41,10 @@ public sealed class ExistingSubscriptionForm : DarkCardForm
         Width = 520;
         Height = 420;
 
+        // The status's height is set in ShowError rather than auto-sized: Mono's AutoSize label
+        // wraps at MaximumSize without the padding, so it comes out a line short.
         _status = new Label
         {
-            AutoSize = true,
             MaximumSize = new Size(ContentWidth, 0),
             Margin = new Padding(0, 12, 0, 0),
             ForeColor = DarkTheme.Danger,
@@ -214,7 +215,15 @@ public sealed class ExistingSubscriptionForm : DarkCardForm
         ShowError(null);
     }
 
-    private void ShowError(string? text) => _status.Text = text ?? "";
+    private void ShowError(string? text)
+    {
+        _status.Text = text ?? "";
+        _status.Height = TextRenderer.MeasureText(
+            _status.Text,
+            _status.Font,
+            new Size(ContentWidth - _status.Padding.Horizontal, int.MaxValue),
+            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height + _status.Padding.Vertical;
+    }
 
     private void SetBusy(bool busy)
     {

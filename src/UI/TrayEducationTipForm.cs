@@ -88,9 +88,10 @@ internal sealed class TrayEducationTipForm : DarkCardForm
             _icons.Controls.Add(btn);
         }
 
+        // The body's height is set in FitHeight rather than auto-sized: Mono's AutoSize label wraps
+        // at MaximumSize without the padding, so it comes out a line short.
         _body = new Label
         {
-            AutoSize = true,
             Dock = DockStyle.Top,
             MaximumSize = new Size(BodyWidth, 0),
             Padding = new Padding(20, 8, 20, 12),
@@ -258,7 +259,12 @@ internal sealed class TrayEducationTipForm : DarkCardForm
         // changes.
         int chrome = Height - ContentPanel.ClientSize.Height;
         int iconHeight = _icons.Controls.Count > 0 ? _icons.PreferredSize.Height : 0;
-        int textHeight = _progress.PreferredSize.Height + _body.PreferredSize.Height;
+        _body.Height = TextRenderer.MeasureText(
+            _body.Text,
+            _body.Font,
+            new Size(BodyWidth - _body.Padding.Horizontal, int.MaxValue),
+            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height + _body.Padding.Vertical;
+        int textHeight = _progress.PreferredSize.Height + _body.Height;
         // The height never drops below the 160 px minimum, even when the text is short.
         Height = Math.Max(
             MinimumSize.Height,

@@ -4,9 +4,11 @@
  * here off Windows (App.config); every other user32 call keeps going to NativeMethods and its
  * idle-desktop fallback (stubs/desktop). It answers as a desktop without those features would:
  * no system menu, no native move loop, no sizing border. Built by the program's build with gcc.
- * It also holds kernel32's SetErrorMode (NativeErrorMode, around llama-server --list-devices).
+ * It also holds kernel32's SetErrorMode (NativeErrorMode, around llama-server --list-devices),
+ * and GetLastInputInfo (UserActivity, before an update restarts the program).
  */
 #include <stdint.h>
+#include <time.h>
 
 typedef intptr_t handle;
 
@@ -27,3 +29,17 @@ handle SendMessage(handle window, int message, handle wparam, handle lparam)
 
 /* kernel32: no critical-error dialogs exist here to suppress; the previous mode was none. */
 unsigned SetErrorMode(unsigned mode) { (void)mode; return 0; }
+
+/* No keyboard or mouse input ever arrives: the last one was when this library was loaded, on the
+ * clock that Mono's Environment.TickCount reads (milliseconds of CLOCK_MONOTONIC). */
+typedef struct { unsigned size; unsigned time; } last_input_info;
+static unsigned loaded_at;
+
+__attribute__((constructor)) static void remember_load_time(void)
+{
+    struct timespec now;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    loaded_at = (unsigned)(now.tv_sec * 1000ull + now.tv_nsec / 1000000);
+}
+
+int GetLastInputInfo(last_input_info *info) { info->time = loaded_at; return 1; }

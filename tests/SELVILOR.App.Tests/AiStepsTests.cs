@@ -45,6 +45,8 @@ public sealed class AiStepsTests : TempDataRoot
         Assert.True(TranslateOutputGuard.LooksLikeHungarianOutput("Szia, hogy vagy? Holnap nem tudok menni, mert beteg vagyok."));
         Assert.Throws<InvalidOperationException>(
             () => TranslateOutputGuard.RejectIfHungarianOutput("Küldd el a csehországi címet, kérlek."));
+        // Neither its common words nor its accented ones alone reach a quarter; together they do.
+        Assert.True(TranslateOutputGuard.LooksLikeHungarianOutput("Holnap reggel megyek a piacra. veszek almát és kenyeret."));
 
         Assert.False(TranslateOutputGuard.LooksLikeHungarianOutput(
             "Hello, Mr. Szabó! You got the fabric samples I sent yesterday, right? Dóri will call you."));
