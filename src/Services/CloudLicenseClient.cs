@@ -1,6 +1,4 @@
-using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using SELVILOR.App.Config;
 
 namespace SELVILOR.App.Services;
@@ -17,35 +15,6 @@ public static class CloudLicenseClient
     /// JsonPropertyName attributes or the anonymous bodies' snake_case member names.
     /// </summary>
     public static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
-
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(45) };
-
-    private sealed class ActivateApiResponse
-    {
-        [JsonPropertyName("ok")]
-        public bool Ok { get; set; }
-
-        [JsonPropertyName("error")]
-        public string? Error { get; set; }
-
-        [JsonPropertyName("entitlement_id")]
-        public string? EntitlementId { get; set; }
-
-        [JsonPropertyName("support_id")]
-        public string? SupportId { get; set; }
-
-        [JsonPropertyName("plan")]
-        public string? Plan { get; set; }
-
-        [JsonPropertyName("expires_at_utc")]
-        public DateTimeOffset? ExpiresAtUtc { get; set; }
-
-        [JsonPropertyName("offline_token")]
-        public string? OfflineToken { get; set; }
-
-        [JsonPropertyName("offline_valid_until_utc")]
-        public DateTimeOffset? OfflineValidUntilUtc { get; set; }
-    }
 
     /// <summary>
     /// True only when the server confirms a licence for this device now, or, for a stored
@@ -94,61 +63,36 @@ public static class CloudLicenseClient
     /// </summary>
     private static bool TryActivateKey(AppConfig config, string key, out string? errorKey)
     {
-        var baseUrl = config.Api.BaseUrl?.TrimEnd('/');
-        if (string.IsNullOrWhiteSpace(baseUrl))
+        if (string.IsNullOrWhiteSpace(config.Api.BaseUrl?.TrimEnd('/')))
         {
             errorKey = "license_api_missing";
             return false;
         }
 
-        var machineId = MachineIdProvider.GetOrCreate();
         var body = new
         {
             license_key = key,
-            machine_id = machineId,
+            machine_id = MachineIdProvider.GetOrCreate(),
             device_fingerprint = HardwareFingerprint.Compute()
         };
 
-        try
+        // Like the entitlement calls, no answer (a failure, a non-2xx status, an unreadable body)
+        // is "license_check_failed".
+        if (!EntitlementClient.TryPost<EntitlementClient.EntitlementApiResponse>(config, "/v1/license/activate", body, out var resp))
         {
-            using var res = Http.PostAsJsonAsync(baseUrl + "/v1/license/activate", body, JsonOptions).ConfigureAwait(false)
-                .GetAwaiter().GetResult();
-            // Like the entitlement calls, a non-2xx status counts as no answer.
-            if (!res.IsSuccessStatusCode)
-            {
-                errorKey = "license_check_failed";
-                return false;
-            }
-
-            var resp = res.Content.ReadFromJsonAsync<ActivateApiResponse>(JsonOptions).ConfigureAwait(false)
-                .GetAwaiter().GetResult();
-            if (resp?.Ok != true || string.IsNullOrWhiteSpace(resp.EntitlementId))
-            {
-                errorKey = MapApiError(resp?.Error);
-                return false;
-            }
-
-            UserLicenseStore.SaveEntitlement(
-                resp.EntitlementId!.Trim(),
-                resp.SupportId,
-                resp.Plan,
-                resp.ExpiresAtUtc,
-                machineId,
-                resp.OfflineToken,
-                resp.OfflineValidUntilUtc,
-                null);
-            errorKey = null;
-            return true;
-        }
-        catch (HttpRequestException) { }
-        catch (TaskCanceledException) { }
-        catch (Exception ex) when (ex is JsonException or NotSupportedException)
-        {
-            AppLogger.Warn($"Licence activation: unreadable response body ({ex.GetType().Name}).");
+            errorKey = "license_check_failed";
+            return false;
         }
 
-        errorKey = "license_check_failed";
-        return false;
+        if (resp!.Ok != true || string.IsNullOrWhiteSpace(resp.EntitlementId))
+        {
+            errorKey = MapApiError(resp.Error);
+            return false;
+        }
+
+        EntitlementClient.PersistSuccess(resp);
+        errorKey = null;
+        return true;
     }
 
     /// <summary>The server's refusal codes as captions; null and unknown codes are "license_denied".</summary>

@@ -13,7 +13,7 @@ public static class EntitlementClient
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(45) };
 
-    private sealed class EntitlementApiResponse
+    internal sealed class EntitlementApiResponse
     {
         [JsonPropertyName("ok")]
         public bool Ok { get; set; }
@@ -49,7 +49,7 @@ public static class EntitlementClient
         public bool Moved { get; set; }
     }
 
-    private sealed class MoveLicenseApiItem
+    internal sealed class MoveLicenseApiItem
     {
         [JsonPropertyName("support_id")]
         public string? SupportId { get; set; }
@@ -404,7 +404,7 @@ public static class EntitlementClient
     /// request fails or times out, or the body is unreadable or null. Because of this, a server's
     /// ok:false reply reaches callers only when it comes with a 2xx status.
     /// </summary>
-    private static bool TryPost<T>(AppConfig config, string path, object? body, out T? response) where T : class
+    internal static bool TryPost<T>(AppConfig config, string path, object? body, out T? response) where T : class
     {
         response = null;
         var baseUrl = config.Api.BaseUrl?.TrimEnd('/');
@@ -441,7 +441,7 @@ public static class EntitlementClient
     /// Does nothing when entitlement_id is missing or blank, so an ok reply without an id leaves
     /// the stored licence unchanged.
     /// </summary>
-    private static void PersistSuccess(EntitlementApiResponse resp)
+    internal static void PersistSuccess(EntitlementApiResponse resp)
     {
         var id = resp.EntitlementId?.Trim();
         if (string.IsNullOrWhiteSpace(id))

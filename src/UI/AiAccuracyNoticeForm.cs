@@ -22,8 +22,7 @@ internal sealed class AiAccuracyNoticeForm : DarkCardForm
         Width = CardWidth;
         MinimumSize = new Size(CardWidth, 180);
 
-        // The height is measured in OnLoad rather than auto-sized: Mono's AutoSize label wraps at
-        // MaximumSize without the padding, so it comes out a line short.
+        // The height is measured in OnLoad (FitLabelHeight) rather than auto-sized.
         _body = new Label
         {
             Dock = DockStyle.Top,
@@ -97,13 +96,7 @@ internal sealed class AiAccuracyNoticeForm : DarkCardForm
         // Height follows the wrapped body text; the base load has already scaled and placed the
         // card, so it is centred again after the fit.
         int chrome = Height - ContentPanel.ClientSize.Height;
-        var text = TextRenderer.MeasureText(
-            _body.Text,
-            _body.Font,
-            new Size(ContentPanel.ClientSize.Width - _body.Padding.Horizontal, int.MaxValue),
-            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl);
-        _body.Height = text.Height + _body.Padding.Vertical;
-        Height = Math.Max(MinimumSize.Height, chrome + _body.Height + _footer.Height);
+        Height = Math.Max(MinimumSize.Height, chrome + FitLabelHeight(_body, ContentPanel.ClientSize.Width) + _footer.Height);
         CenterToScreen();
         _ok.Select();
     }

@@ -190,6 +190,22 @@ public class DarkCardForm : Form
     }
 
     /// <summary>
+    /// Sets a label's height to its text wrapped at the given width, padding included, and returns
+    /// it. Cards measure their wrapping labels with this rather than auto-size them: Mono's AutoSize
+    /// label wraps at MaximumSize without the padding, so it comes out a line short.
+    /// </summary>
+    protected static int FitLabelHeight(Label label, int width)
+    {
+        var text = TextRenderer.MeasureText(
+            label.Text,
+            label.Font,
+            new Size(Math.Max(1, width - label.Padding.Horizontal), int.MaxValue),
+            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl);
+        label.Height = text.Height + label.Padding.Vertical;
+        return label.Height;
+    }
+
+    /// <summary>
     /// Grows the form to fit <paramref name="flow"/> content when it is taller than the viewport; enables vertical scroll only when growing would exceed the work area.
     /// </summary>
     protected void GrowHeightToFit(FlowLayoutPanel flow)

@@ -41,8 +41,7 @@ public sealed class ExistingSubscriptionForm : DarkCardForm
         Width = 520;
         Height = 420;
 
-        // The status's height is set in ShowError rather than auto-sized: Mono's AutoSize label
-        // wraps at MaximumSize without the padding, so it comes out a line short.
+        // The status's height is set in ShowError (FitLabelHeight) rather than auto-sized.
         _status = new Label
         {
             MaximumSize = new Size(ContentWidth, 0),
@@ -144,7 +143,7 @@ public sealed class ExistingSubscriptionForm : DarkCardForm
         BorderStyle = BorderStyle.FixedSingle,
     };
 
-    private static Button CreateAction(string text, DarkTheme.ButtonKind kind)
+    internal static Button CreateAction(string text, DarkTheme.ButtonKind kind)
     {
         Button button = new()
         {
@@ -218,11 +217,7 @@ public sealed class ExistingSubscriptionForm : DarkCardForm
     private void ShowError(string? text)
     {
         _status.Text = text ?? "";
-        _status.Height = TextRenderer.MeasureText(
-            _status.Text,
-            _status.Font,
-            new Size(ContentWidth - _status.Padding.Horizontal, int.MaxValue),
-            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height + _status.Padding.Vertical;
+        FitLabelHeight(_status, ContentWidth);
     }
 
     private void SetBusy(bool busy)

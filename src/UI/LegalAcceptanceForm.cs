@@ -232,15 +232,7 @@ public sealed class LegalAcceptanceForm : DarkCardForm
         FitIntro();
     }
 
-    private void FitIntro()
-    {
-        var text = TextRenderer.MeasureText(
-            _intro.Text,
-            _intro.Font,
-            new Size(ContentPanel.ClientSize.Width - _intro.Padding.Horizontal, int.MaxValue),
-            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl);
-        _intro.Height = text.Height + _intro.Padding.Vertical;
-    }
+    private void FitIntro() => FitLabelHeight(_intro, ContentPanel.ClientSize.Width);
 
     /// <summary>
     /// Builds a two-column card: title over checkbox on the left, and an "open" button spanning

@@ -137,19 +137,8 @@ public sealed class SubscribePlanForm : DarkCardForm
         base.OnFormClosed(e);
     }
 
-    private static Button CreateAction(string text, DarkTheme.ButtonKind kind)
-    {
-        Button button = new()
-        {
-            Text = text,
-            Width = ContentWidth,
-            Height = 40,
-            Margin = new Padding(0, 0, 0, 8),
-            Anchor = AnchorStyles.Left,
-        };
-        DarkTheme.StyleButton(button, kind);
-        return button;
-    }
+    private static Button CreateAction(string text, DarkTheme.ButtonKind kind) =>
+        ExistingSubscriptionForm.CreateAction(text, kind);
 
     /// <summary>One pane: the intro label, then its actions, top to bottom.</summary>
     private static Panel BuildStep(string intro, params Button[] actions)

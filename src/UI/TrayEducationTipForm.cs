@@ -88,8 +88,7 @@ internal sealed class TrayEducationTipForm : DarkCardForm
             _icons.Controls.Add(btn);
         }
 
-        // The body's height is set in FitHeight rather than auto-sized: Mono's AutoSize label wraps
-        // at MaximumSize without the padding, so it comes out a line short.
+        // The body's height is set in FitHeight (FitLabelHeight) rather than auto-sized.
         _body = new Label
         {
             Dock = DockStyle.Top,
@@ -259,12 +258,7 @@ internal sealed class TrayEducationTipForm : DarkCardForm
         // changes.
         int chrome = Height - ContentPanel.ClientSize.Height;
         int iconHeight = _icons.Controls.Count > 0 ? _icons.PreferredSize.Height : 0;
-        _body.Height = TextRenderer.MeasureText(
-            _body.Text,
-            _body.Font,
-            new Size(BodyWidth - _body.Padding.Horizontal, int.MaxValue),
-            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height + _body.Padding.Vertical;
-        int textHeight = _progress.PreferredSize.Height + _body.Height;
+        int textHeight = _progress.PreferredSize.Height + FitLabelHeight(_body, BodyWidth);
         // The height never drops below the 160 px minimum, even when the text is short.
         Height = Math.Max(
             MinimumSize.Height,

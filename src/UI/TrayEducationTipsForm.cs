@@ -237,11 +237,7 @@ internal sealed class TrayEducationTipsForm : DarkCardForm
         int scrollbar = SystemInformation.VerticalScrollBarWidth + 16 + _scroll.Padding.Horizontal;
         const int minCard = 200;
         int cardWidth = Math.Max(minCard, _scroll.ClientSize.Width - scrollbar);
-        _intro.Height = TextRenderer.MeasureText(
-            _intro.Text,
-            _intro.Font,
-            new Size(Math.Max(200, ContentPanel.ClientSize.Width - _intro.Padding.Horizontal), int.MaxValue),
-            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height + _intro.Padding.Vertical;
+        FitLabelHeight(_intro, Math.Max(200 + _intro.Padding.Horizontal, ContentPanel.ClientSize.Width));
         // The stack is at least as wide as the padded client area and 8 px wider than a card, to
         // cover the card's right margin.
         _stack.Width = Math.Max(

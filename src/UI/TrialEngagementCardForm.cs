@@ -6,24 +6,31 @@ namespace SELVILOR.App.UI;
 /// <summary>
 /// Non-activating trial card beside the tray: one text (a Lang key) and, for progress and reward
 /// cards, a bar filled to the usage ratio. "Got it" closes it; the host closes it with
-/// <see cref="DismissWithoutAck"/> when a recording starts.
+/// <see cref="DismissWithoutAck"/> when a recording starts. <see cref="UpdateNoticeCardForm"/>
+/// is the same card with a fixed text and no bar.
 /// </summary>
-internal sealed class TrialEngagementCardForm : DarkCardForm
+internal class TrialEngagementCardForm : DarkCardForm
 {
     private const int WsExNoActivate = 0x08000000;
     private const int WsExToolWindow = 0x00000080;
-    private const int CardWidth = 348;
+    protected const int CardWidth = 348;
     private const int SideMargin = 20;
 
-    private readonly string _bodyKey;
+    private readonly Func<string> _bodyText;
     private readonly Label _body;
     private readonly UsageBar? _bar;
     private readonly Button _gotIt;
     private readonly Panel _footer;
 
     public TrialEngagementCardForm(string bodyKey, double? ratio)
+        : this(() => Lang.T(bodyKey), ratio)
     {
-        _bodyKey = bodyKey;
+    }
+
+    /// <param name="bodyText">The body's text, read again when the language changes.</param>
+    protected TrialEngagementCardForm(Func<string> bodyText, double? ratio)
+    {
+        _bodyText = bodyText;
 
         CardTitle = AppBranding.Name;
         ShowCloseButton = false;
@@ -105,7 +112,7 @@ internal sealed class TrialEngagementCardForm : DarkCardForm
     private void ApplyTexts()
     {
         CardTitle = AppBranding.Name;
-        _body.Text = Lang.T(_bodyKey);
+        _body.Text = _bodyText();
         _gotIt.Text = Lang.T("ai_accuracy_notice_ok");
         if (IsHandleCreated)
             LayoutCard();
