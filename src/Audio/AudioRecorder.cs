@@ -174,14 +174,16 @@ public sealed class AudioRecorder : IDisposable
         AppLogger.Info($"Recording capture stopped (RAM): {_outputPath}");
     }
 
-    /// <summary>Writes the in-RAM buffer to disk off the UI thread, then clears the buffer.</summary>
+    /// <summary>Writes the in-RAM buffer to disk off the UI thread, then clears the buffer. A failed
+    /// write faults the task and keeps the buffer, which Stop or Dispose writes again.</summary>
     public Task FlushToDiskAsync()
     {
         // This does not stop capture; StopCaptureOnly does that. The write and the discard both
         // run on a thread-pool thread.
         return Task.Run(() =>
         {
-            FlushBufferToDisk();
+            if (FlushBufferToDisk() is { } error)
+                throw error;
             DiscardBuffer();
             AppLogger.Info($"Recording flushed to disk: {_outputPath}");
         });
@@ -244,24 +246,26 @@ public sealed class AudioRecorder : IDisposable
         _waveIn = null;
     }
 
-    private void FlushBufferToDisk()
+    private Exception? FlushBufferToDisk()
     {
-        byte[] audioBytes;
+        byte[]? audioBytes;
         WaveFormat? waveFormat;
         lock (_bufferLock)
         {
-            audioBytes = _buffer?.ToArray() ?? Array.Empty<byte>();
+            audioBytes = _buffer?.ToArray();
             waveFormat = _waveFormat;
         }
 
-        // With no format, Start never ran and nothing is written. An empty buffer still produces a
+        // With no format, Start never ran and nothing is written; with no buffer, it was already
+        // flushed or discarded, and the WAV on disk stays. An empty buffer still produces a
         // header-only WAV.
-        if (waveFormat is null || string.IsNullOrEmpty(_outputPath))
+        if (audioBytes is null || waveFormat is null || string.IsNullOrEmpty(_outputPath))
         {
-            return;
+            return null;
         }
 
-        // Write errors are logged, not thrown, so callers still go on to discard the buffer.
+        // Write errors are logged and returned, not thrown, so Stop still goes on to discard the
+        // buffer.
         try
         {
             using var writer = new WaveFileWriter(_outputPath, waveFormat);
@@ -269,10 +273,13 @@ public sealed class AudioRecorder : IDisposable
             {
                 writer.Write(audioBytes, 0, audioBytes.Length);
             }
+
+            return null;
         }
         catch (Exception ex)
         {
             AppLogger.Error($"Could not write recording WAV: {ex.Message}");
+            return ex;
         }
     }
 

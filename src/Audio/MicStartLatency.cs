@@ -13,7 +13,7 @@ internal static class MicStartLatency
         for (var i = 0; i + 1 < bytesRecorded; i += 2)
         {
             var sample = (short)(buffer[i] | (buffer[i + 1] << 8));
-            if (Math.Abs(sample) > SignalThreshold)
+            if (Math.Abs((int)sample) > SignalThreshold)
             {
                 return i;
             }

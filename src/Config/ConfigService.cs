@@ -621,9 +621,9 @@ public sealed partial class ConfigService
         if (existingDictate?.Keys?.Count > 0)
             defaults[0].Keys = existingDictate.Keys;
         if (existingDictateEn?.Keys?.Count > 0)
-            defaults[0].Keys = existingDictateEn.Keys;
+            defaults[1].Keys = existingDictateEn.Keys;
         if (existingTranslateEn?.Keys?.Count > 0)
-            defaults[1].Keys = existingTranslateEn.Keys;
+            defaults[2].Keys = existingTranslateEn.Keys;
 
         return defaults;
     }

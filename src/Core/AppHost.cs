@@ -2356,11 +2356,14 @@ public sealed class AppHost : ApplicationContext
     }
 
     /// <summary>
-    /// Reloaded from disk, because the panel's auto-show toggle may have been saved elsewhere. A
-    /// possibly incomplete result always opens the panel, even when auto-show is off.
+    /// Reloaded from disk, because the panel's auto-show toggle may have been saved elsewhere; a
+    /// pending overlay save is written first, so the reload keeps it. A possibly incomplete result
+    /// always opens the panel, even when auto-show is off.
     /// </summary>
     private void ShowDictationResultPanelIfEnabled()
     {
+        if (_overlayConfigSaveTimer.Enabled)
+            FlushOverlayConfigSave();
         Config = _configService.Load(createIfMissing: true);
         var possiblyIncomplete = LastDictationResultStore.TryLoad()?.PossiblyIncomplete ?? false;
         if (possiblyIncomplete)
@@ -3070,8 +3073,9 @@ public sealed class AppHost : ApplicationContext
     }
 
     /// <summary>
-    /// Runs on the thread pool and writes Config from there. The qualified flag is always saved;
-    /// the reward balloon and dialog appear once, guarded by RewardCelebrated.
+    /// Asks on the thread pool, then writes and saves Config on the UI thread, as every other
+    /// change does. The qualified flag is always saved; the reward balloon and dialog appear once,
+    /// guarded by RewardCelebrated.
     /// </summary>
     private void MaybeCheckReferralReward()
     {
@@ -3080,34 +3084,37 @@ public sealed class AppHost : ApplicationContext
             if (!EntitlementClient.TryGetReferralMe(Config, out var me) || me == null)
                 return;
 
-            Config.Referral.LastSeenQualified = me.Qualified;
-            if (me.RewardGranted && !Config.Referral.RewardCelebrated)
+            RunOnUi(() =>
             {
-                Config.Referral.RewardCelebrated = true;
-                try
+                Config.Referral.LastSeenQualified = me.Qualified;
+                if (me.RewardGranted && !Config.Referral.RewardCelebrated)
                 {
-                    _configService.Save(Config);
-                }
-                catch { }
+                    Config.Referral.RewardCelebrated = true;
+                    try
+                    {
+                        _configService.Save(Config);
+                    }
+                    catch { }
 
-                RunOnUi(() =>
-                {
-                    ShowTrayBalloon(Lang.T("referral_granted"));
-                    DarkDialog.Show(
-                        Lang.T("referral_granted"),
-                        Lang.T("referral_celebrate_title"),
-                        MessageBoxButtons.OK,
-                        MessageBoxIcon.Information);
-                });
-            }
-            else
-            {
-                try
-                {
-                    _configService.Save(Config);
+                    RunOnUi(() =>
+                    {
+                        ShowTrayBalloon(Lang.T("referral_granted"));
+                        DarkDialog.Show(
+                            Lang.T("referral_granted"),
+                            Lang.T("referral_celebrate_title"),
+                            MessageBoxButtons.OK,
+                            MessageBoxIcon.Information);
+                    });
                 }
-                catch { }
-            }
+                else
+                {
+                    try
+                    {
+                        _configService.Save(Config);
+                    }
+                    catch { }
+                }
+            });
         });
     }
 

@@ -63,7 +63,7 @@ internal static class LegalAcceptanceGate
     {
         // Falls back to the current time if no acceptance timestamp is set.
         var acceptedAt = (legal.AcceptedAtUtc ?? DateTimeOffset.UtcNow).ToLocalTime();
-        var message = Lang.T("legal_accept_confirmed", acceptedAt.ToString("yyyy-MM-dd HH:mm"), legal.EulaVersion, legal.ThirdPartyVersion);
+        var message = Lang.T("legal_accept_confirmed", acceptedAt.ToString("yyyy-MM-dd HH:mm"), legal.EulaVersion, legal.PrivacyVersion, legal.ThirdPartyVersion);
         if (savedCopy)
         {
             message += "\n\n" + Lang.T("legal_accept_confirmed_local_copy");

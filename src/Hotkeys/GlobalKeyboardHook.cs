@@ -30,6 +30,8 @@ internal sealed class GlobalKeyboardHook : IDisposable
     private bool _alt;
     private bool _shift;
     private bool _win;
+    /// <summary>The key last pressed and not yet released; a key-down of it again is auto-repeat.</summary>
+    private int _heldVk;
 
     private long _lastWinFireTick;
     private long _lastEscapeFireTick;
@@ -97,6 +99,7 @@ internal sealed class GlobalKeyboardHook : IDisposable
         // The delegate is held in a field so the GC cannot collect it while native code still
         // calls it.
         _proc = HookCallback;
+        var lastError = 0;
         // The hook is installed on the message-pumping hook thread, because a low-level hook is
         // called back on the thread that installed it.
         KeyboardHookThread.Shared.Invoke(() =>
@@ -105,11 +108,13 @@ internal sealed class GlobalKeyboardHook : IDisposable
             using var module = proc.MainModule;
             var hMod = NativeMethods.GetModuleHandle(module?.ModuleName);
             _hook = NativeMethods.SetWindowsHookEx(NativeMethods.WH_KEYBOARD_LL, _proc!, hMod, 0);
+            // Read here, on the thread where the call ran.
+            lastError = Marshal.GetLastWin32Error();
         });
         // Only the failure is logged; a later sync tries again because the handle stays zero.
         if (_hook == nint.Zero)
         {
-            AppLogger.Error($"Global keyboard hook failed: Win32={Marshal.GetLastWin32Error()}");
+            AppLogger.Error($"Global keyboard hook failed: Win32={lastError}");
             return;
         }
 
@@ -152,8 +157,13 @@ internal sealed class GlobalKeyboardHook : IDisposable
             {
                 // Modifier state is updated for both presses and releases before any trigger
                 // check, so the checks below see the current key.
+                bool repeat;
                 lock (_modGate)
+                {
+                    repeat = down && vk == _heldVk;
+                    _heldVk = down ? vk : vk == _heldVk ? 0 : _heldVk;
                     UpdateModifier(vk, down);
+                }
 
                 if (down)
                 {
@@ -169,8 +179,9 @@ internal sealed class GlobalKeyboardHook : IDisposable
                         return 1;
                     }
 
-                    // Only modifier keys start an assembly; the key still passes on to Windows.
-                    if (IsChordTriggerKey(vk))
+                    // Only a fresh press of a modifier key starts an assembly, not its auto-repeat;
+                    // the key still passes on to Windows.
+                    if (IsChordTriggerKey(vk) && !repeat)
                         ScheduleChordAssembly(vk);
                 }
             }

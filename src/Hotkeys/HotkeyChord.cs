@@ -53,7 +53,7 @@ public sealed class HotkeyChord : IEquatable<HotkeyChord>
             Ctrl = ctrl,
             Shift = shift,
             Alt = alt,
-            Win = !bigWin && (keyData.HasFlag(Keys.LWin) || keyData.HasFlag(Keys.RWin)),
+            Win = !bigWin && hasWin,
             Key = key,
         };
     }
@@ -91,9 +91,10 @@ public sealed class HotkeyChord : IEquatable<HotkeyChord>
                     break;
                 default:
                 {
-                    // The second parse strips spaces, so "Page Down" becomes PageDown.
-                    if (Enum.TryParse<Keys>(token, ignoreCase: true, out var parsed)
-                        || Enum.TryParse<Keys>(token.Replace(" ", ""), ignoreCase: true, out parsed))
+                    // The second parse strips spaces, so "Page Down" becomes PageDown. A single
+                    // character is not parsed, so a digit is not read as a raw key value.
+                    if (token.Length > 1 && (Enum.TryParse<Keys>(token, ignoreCase: true, out var parsed)
+                        || Enum.TryParse<Keys>(token.Replace(" ", ""), ignoreCase: true, out parsed)))
                     {
                         // A parsed modifier key is dropped rather than treated as the trigger key.
                         key = parsed is Keys.ControlKey or Keys.ShiftKey or Keys.Menu or Keys.LWin or Keys.RWin
@@ -102,8 +103,7 @@ public sealed class HotkeyChord : IEquatable<HotkeyChord>
                         continue;
                     }
 
-                    // A single character that fails to parse is used as its upper-case virtual key
-                    // code.
+                    // A single character is used as its upper-case virtual key code ("1" is D1).
                     if (token.Length == 1)
                         key = (Keys)char.ToUpperInvariant(token[0]);
                     break;

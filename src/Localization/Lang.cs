@@ -473,19 +473,17 @@ namespace SELVILOR.App.Localization
             // Lang.Current, so the date layout can differ from the caption's language. The same
             // applies to the expiry caption of the plan section.
             Both("settings_legal_accepted_at", "Elfogadva: {0}", "Accepted: {0}");
-            // Here the three versions have separate placeholders, unlike the acceptance
-            // confirmation, where the agreement and the policy share {1}.
+            // Here the three versions have separate placeholders, as in the acceptance
+            // confirmation.
             Both("settings_legal_versions", "Elfogadott verziók: EULA {0} · Adatkezelési tájékoztató {1} · Harmadik felek {2}", "Accepted versions: EULA {0} · Privacy Policy {1} · Third parties {2}");
             Both("settings_legal_status_none", "Még nincs rögzített elfogadás.", "No acceptance recorded yet.");
             Both("settings_legal_open_web", "Elfogadott változat a weben", "Accepted version on the web");
             Both("settings_legal_open_local", "Elfogadott változat ezen a gépen", "Accepted version on this PC");
             Both("settings_legal_marketing_opt_out", "Nem kérek ajánlatokat az alkalmazásban", "Do not show me offers in the app");
             Both("legal_marketing_opt_out", "Nem kérek ajánlatokat az alkalmazásban (nem kötelező)", "Do not show me offers in the app (optional)");
-            // {1} appears twice in both languages, so the agreement line and the privacy policy
-            // line always show the same value, while {2} fills the third-party line. Three
-            // arguments are needed in all. The archive address is fixed text inside the caption,
-            // not a parameter.
-            Both("legal_accept_confirmed", "Az elfogadást rögzítettük ({0}).\n\nVégfelhasználói szerződés: {1} verzió\nAdatkezelési tájékoztató: {1} verzió (megismerve)\nHarmadik felek tájékoztatója: {2} verzió\n\nAz elfogadott dokumentumok a https://vendor.example/legal/archive/ oldalon bármikor elérhetők, letölthetők és kinyomtathatók (Beállítások → Jogi dokumentumok).", "Your acceptance has been recorded ({0}).\n\nEnd User Agreement: version {1}\nPrivacy Policy: version {1} (read)\nThird-party notice: version {2}\n\nThe accepted documents are available at https://vendor.example/legal/archive/ at any time and can be downloaded and printed (Settings → Legal documents).");
+            // {1} fills the agreement line, {2} the privacy policy line and {3} the third-party
+            // line. The archive address is fixed text inside the caption, not a parameter.
+            Both("legal_accept_confirmed", "Az elfogadást rögzítettük ({0}).\n\nVégfelhasználói szerződés: {1} verzió\nAdatkezelési tájékoztató: {2} verzió (megismerve)\nHarmadik felek tájékoztatója: {3} verzió\n\nAz elfogadott dokumentumok a https://vendor.example/legal/archive/ oldalon bármikor elérhetők, letölthetők és kinyomtathatók (Beállítások → Jogi dokumentumok).", "Your acceptance has been recorded ({0}).\n\nEnd User Agreement: version {1}\nPrivacy Policy: version {2} (read)\nThird-party notice: version {3}\n\nThe accepted documents are available at https://vendor.example/legal/archive/ at any time and can be downloaded and printed (Settings → Legal documents).");
             Both("legal_accept_confirmed_local_copy", "Az elfogadott dokumentumok változatlan példányát erre a gépre is elmentettük.", "An unchanged copy of the accepted documents has also been saved on this PC.");
             Both("legal_accept_confirmed_title", "Elfogadás visszaigazolása", "Acceptance confirmation");
             Both("legal_accept_eula", "Elfogadom a Végfelhasználói szerződést (EULA)", "I accept the End User Agreement (EULA)");

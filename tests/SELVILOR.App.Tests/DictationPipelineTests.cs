@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using NAudio.Wave;
+using SELVILOR.App.Audio;
 using SELVILOR.App.Config;
 using SELVILOR.App.Localization;
 using SELVILOR.App.Services;
@@ -31,6 +32,31 @@ public sealed class DictationPipelineTests : TempDataRoot
         var notWav = Path.Combine(_temp, "not.wav");
         File.WriteAllText(notWav, "not a wav");
         Assert.Equal(0, WavDuration.Seconds(notWav));
+    }
+
+    [Fact]
+    public async Task The_recorder_keeps_the_flushed_recording_and_fails_the_flush_it_could_not_write()
+    {
+        var config = new AppConfig();
+        using var recorder = new AudioRecorder();
+        recorder.Start(config, "kept", null, Stopwatch.GetTimestamp());
+        await Task.Delay(300);
+        recorder.StopCaptureOnly();
+        await recorder.FlushToDiskAsync();
+        var flushed = new FileInfo(recorder.CurrentPath!).Length;
+        Assert.True(flushed > 1000);
+        recorder.Stop();
+        Assert.Equal(flushed, new FileInfo(recorder.CurrentPath!).Length);
+
+        // A path that cannot be written: the flush fails and the audio waits for the next write.
+        recorder.Start(config, "blocked", null, Stopwatch.GetTimestamp());
+        Directory.CreateDirectory(recorder.CurrentPath!);
+        await Task.Delay(300);
+        recorder.StopCaptureOnly();
+        await Assert.ThrowsAnyAsync<Exception>(() => recorder.FlushToDiskAsync());
+        Directory.Delete(recorder.CurrentPath!);
+        recorder.Stop();
+        Assert.True(new FileInfo(recorder.CurrentPath!).Length > 1000);
     }
 
     [Fact]

@@ -14,6 +14,7 @@ public class HotkeyChordTests
         Assert.Equal(0x4000u | 0x0002u | 0x0004u, chord.ModifiersNative);
 
         Assert.Equal((Keys)'Ö', HotkeyChord.TryParse(new[] { "Alt", "ö" })!.Key);
+        Assert.Equal(Keys.D1, HotkeyChord.TryParse(new[] { "Ctrl", "1" })!.Key);
     }
 
     [Fact]
@@ -36,6 +37,9 @@ public class HotkeyChordTests
         Assert.True(pressed.IsValid);
         Assert.Equal(pressed, HotkeyChord.TryParse(pressed.ToKeyList()));
         Assert.Equal(pressed.GetHashCode(), HotkeyChord.TryParse(pressed.ToKeyList())!.GetHashCode());
+
+        // F12's and the bracket keys' codes hold the Windows keys' bits; they are no Win modifier.
+        Assert.Equal("Ctrl + F12", HotkeyChord.FromKeyData(Keys.Control | Keys.F12).DisplayText);
 
         var modifierOnly = HotkeyChord.FromKeyData(Keys.Control | Keys.ShiftKey);
         Assert.Equal(Keys.None, modifierOnly.Key);
