@@ -33,7 +33,7 @@ internal sealed class LlmReasoningStreamFilter
 
     /// <summary>
     /// Stateful across chunks: text that could start a tag is held back until a later chunk settles
-    /// it. Any tail held back when the stream ends is never returned.
+    /// it. <see cref="Flush"/> returns the tail still held back when the stream ends.
     /// </summary>
     public string Push(string chunk)
     {
@@ -51,6 +51,16 @@ internal sealed class LlmReasoningStreamFilter
         return output.ToString();
     }
 
+    /// <summary>The visible text still held back at the end of the stream; nothing inside an unclosed block.</summary>
+    public string Flush()
+    {
+        var tail = _insideThink || _insideGemmaThoughtChannel
+            ? ""
+            : StripControlTokens(InlineThink.Replace(_buffer.ToString(), ""));
+        _buffer.Clear();
+        return tail;
+    }
+
     private bool TryConsume(StringBuilder output)
     {
         if (_buffer.Length == 0)
@@ -60,12 +70,12 @@ internal sealed class LlmReasoningStreamFilter
 
         if (_insideGemmaThoughtChannel)
         {
-            // Inside a block, everything is dropped until a close tag appears; the buffer is
-            // cleared rather than kept, so a close tag split across two chunks is not recognised.
+            // Inside a block, everything is dropped until a close tag appears; the end that could
+            // be the start of a close tag is kept, so a tag split across two chunks is recognised.
             int closeAt = FindEarliestIndex(text, ThoughtChannelCloses);
             if (closeAt < 0)
             {
-                _buffer.Clear();
+                _buffer.Remove(0, Math.Max(0, text.Length - ThoughtChannelCloses.Max(c => c.Length) + 1));
                 return false;
             }
 
@@ -80,7 +90,7 @@ internal sealed class LlmReasoningStreamFilter
             int closeAt = text.IndexOf(ThinkClose, StringComparison.OrdinalIgnoreCase);
             if (closeAt < 0)
             {
-                _buffer.Clear();
+                _buffer.Remove(0, Math.Max(0, text.Length - ThinkClose.Length + 1));
                 return false;
             }
 

@@ -294,6 +294,10 @@ internal sealed class LocalLlmChatClient
             if (visible.Length > 0)
                 yield return visible;
         }
+
+        var tail = filter.Flush();
+        if (tail.Length > 0)
+            yield return tail;
     }
 
     private static string ReadDeltaContent(string json)

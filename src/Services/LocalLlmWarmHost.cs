@@ -189,8 +189,10 @@ public static class LocalLlmWarmHost
         lock (State.Gate)
             swapTask = State.ServerSwapTask;
 
-        if (swapTask is not null)
-            await swapTask.WaitAsync(ct).ConfigureAwait(false);
+        // A finished swap stays stored; only one still in flight is waited for, so an old failure
+        // is not thrown again.
+        if (LocalLlmWarmHostState.IsInFlight(swapTask))
+            await swapTask!.WaitAsync(ct).ConfigureAwait(false);
     }
 
     private static async Task WaitFilePrewarmTaskAsync(CancellationToken ct)
@@ -241,11 +243,12 @@ public static class LocalLlmWarmHost
         lock (State.Gate)
         {
             // The lock is re-entered through IsServerSwapInProgress, which Monitor allows because
-            // it is reentrant. The ??= makes concurrent callers share one start task.
+            // it is reentrant. Concurrent callers share one start task while it is in flight.
             if (IsServerSwapInProgress || LocalLlmChatClient.IsSharedRunning)
                 return;
 
-            State.ServerStartTask ??= ServerStartAsync(config);
+            if (!LocalLlmWarmHostState.IsInFlight(State.ServerStartTask))
+                State.ServerStartTask = ServerStartAsync(config);
         }
     }
 
@@ -256,7 +259,8 @@ public static class LocalLlmWarmHost
             if (LocalLlmChatClient.IsModelLoaded(config.Ai.LocalModel))
                 return;
 
-            State.ModelLoadTask ??= ModelLoadAsync(config);
+            if (!LocalLlmWarmHostState.IsInFlight(State.ModelLoadTask))
+                State.ModelLoadTask = ModelLoadAsync(config);
         }
     }
 
@@ -286,7 +290,8 @@ public static class LocalLlmWarmHost
             if (force)
                 State.PrewarmCompletedModelId = null;
 
-            State.ModelFilePrewarmTask ??= FilePrewarmAsync(config);
+            if (!LocalLlmWarmHostState.IsInFlight(State.ModelFilePrewarmTask))
+                State.ModelFilePrewarmTask = FilePrewarmAsync(config);
         }
     }
 
@@ -343,8 +348,8 @@ public static class LocalLlmWarmHost
             lock (State.Gate)
             {
                 // The IsCompleted check keeps a newer task that replaced this one. The finally
-                // block runs before this task is marked complete, so a task clearing itself is not
-                // cleared here.
+                // block runs before this task is marked complete, so the task stays stored; once
+                // done it counts as not in flight, and the next Ensure call starts a new one.
                 if (State.ServerStartTask is { IsCompleted: true })
                     State.ServerStartTask = null;
             }
@@ -407,8 +412,9 @@ public static class LocalLlmWarmHost
         catch (Exception ex)
         {
             AppLogger.Warn("Local LLM router swap after model change failed: " + ex.Message);
-            // The rethrow makes WaitForServerSwapAsync observe the failure. The task then counts
-            // as not in flight, so a later change can start a new swap.
+            // The rethrow makes a WaitForServerSwapAsync already waiting observe the failure. The
+            // task then counts as not in flight, so later waits skip it and a later change can
+            // start a new swap.
             throw;
         }
         finally

@@ -46,7 +46,13 @@ internal static class RawSpeechFillerCleanup
     private static string RemoveEnglishFillers(string text)
     {
         text = StripStallToken(text, @"(?:uh+|um+|er+|ah+)");
-        text = StripStallToken(text, "like");
+        // "like" is also an ordinary word, so, as "hát", it is removed only when it stands alone
+        // between commas.
+        text = Regex.Replace(
+            text,
+            @",\s*" + BeforeWord + "like" + AfterWord + @"\s*,",
+            ", ",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         return text;
     }
 

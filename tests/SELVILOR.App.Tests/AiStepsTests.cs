@@ -19,6 +19,7 @@ public sealed class AiStepsTests : TempDataRoot
 {
     public override void Dispose()
     {
+        LocalLlmWarmHost.Shutdown();
         LocalLlmChatClient.ResetShared();
         Environment.SetEnvironmentVariable("SELVILOR_WHISPER_STUB_TEXT", null);
         base.Dispose();
@@ -37,6 +38,15 @@ public sealed class AiStepsTests : TempDataRoot
         foreach (var chunk in new[] { "Good morning,", "Mr. Tay", "lor." })
             StreamTextAccumulator.ApplyChunk(cloud, chunk, insertWordSpaces: true, collapseJunctionSpaces: true);
         Assert.Equal("Good morning, Mr. Taylor.", cloud.ToString());
+    }
+
+    [Fact]
+    public void The_reasoning_filter_finds_a_close_tag_split_across_pieces_and_gives_back_the_held_tail()
+    {
+        var filter = new LlmReasoningStreamFilter();
+        var pieces = new[] { "<think>plan", "ning</thi", "nk>Hello", " <|channel>thought", "x<chan", "nel|>and a < b" };
+
+        Assert.Equal("Hello and a < b", string.Concat(pieces.Select(filter.Push)) + filter.Flush());
     }
 
     [Fact]
@@ -123,6 +133,16 @@ public sealed class AiStepsTests : TempDataRoot
         using (var model = File.Create(LocalLlmModelCatalog.GetModelPath(config)))
             model.SetLength(LocalLlmModelCatalog.GetDefinition(config.Ai.LocalModel).MinBytes);
         Assert.True(LocalLlmWarmRules.IsLocalLlmEnabled(config));
+
+        // The router start failed while the engine was missing; the next policy pass starts it.
+        File.Delete(Path.Combine(LocalLlmBootstrap.EnginesDir, "llama-server.exe"));
+        LocalLlmWarmHost.ApplyPolicy(config);
+        await Task.Delay(300);
+        InstallStandInLlamaServer();
+        LocalLlmWarmHost.ApplyPolicy(config);
+        for (var i = 0; i < 100 && !LocalLlmWarmHost.IsRunning; i++)
+            await Task.Delay(100);
+        Assert.True(LocalLlmWarmHost.IsRunning);
 
         await new PipelineRunner().RunAsync(HuProfile, SpeechWav(), config, null, CancellationToken.None);
 

@@ -116,6 +116,12 @@ public sealed class DictationPipelineTests : TempDataRoot
     }
 
     [Fact]
+    public void Raw_style_drops_hesitations_and_keeps_like_where_it_is_a_word()
+    {
+        Assert.Equal("So, then I like it, a lot.", RawSpeechFillerCleanup.Apply("So, um, then I like it, like, a lot.", "en"));
+    }
+
+    [Fact]
     public async Task WhisperRunner_gives_the_stand_in_transcript_for_speech_and_nothing_for_silence()
     {
         const string transcript = "Szia, ez egy próba. Második mondat.";
