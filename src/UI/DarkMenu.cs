@@ -48,8 +48,9 @@ namespace SELVILOR.App.UI
             if (item is not ToolStripMenuItem menuItem) return;
 
             menuItem.Padding = ItemPadding;
-            // Only rows that already have children at styling time get their dropdown themed here.
-            if (menuItem.HasDropDownItems) ApplyToDropDown(menuItem.DropDown);
+            // Every row's dropdown is themed here, so a submenu filled later or on first open is
+            // dark too.
+            ApplyToDropDown(menuItem.DropDown);
         }
 
         /// <summary>Applies the compact theme to submenus, including rows loaded after first open.</summary>

@@ -301,11 +301,13 @@ namespace SELVILOR.App.UI
         public static GraphicsPath RoundedRect(Rectangle bounds, int radius)
         {
             var path = new GraphicsPath();
-            // The diameter is at least 1 and is capped at the rectangle's width and height, so a
-            // small rectangle becomes a capsule or circle rather than a path whose arcs overlap.
+            // The diameter is capped at the rectangle's width and height, so a small rectangle
+            // becomes a capsule or circle rather than a path whose arcs overlap, and is then at
+            // least 1, so an empty rectangle still gives arcs that can be added.
             int d = Math.Max(1, radius * 2);
             if (d > bounds.Width) d = bounds.Width;
             if (d > bounds.Height) d = bounds.Height;
+            if (d < 1) d = 1;
             var arc = new Rectangle(bounds.Location, new Size(d, d));
             // Arcs run clockwise from the top-left corner; CloseFigure adds the final left edge.
             path.AddArc(arc, 180, 90);
@@ -324,7 +326,7 @@ namespace SELVILOR.App.UI
         {
             var path = new GraphicsPath();
             float d = Math.Max(1, radius * 2);
-            d = Math.Min(d, Math.Min(bounds.Width, bounds.Height));
+            d = Math.Max(1, Math.Min(d, Math.Min(bounds.Width, bounds.Height)));
             var arc = new RectangleF(bounds.X, bounds.Y, d, d);
             path.AddArc(arc, 180, 90);
             arc.X = bounds.Right - d;

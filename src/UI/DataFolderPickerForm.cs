@@ -132,11 +132,11 @@ public sealed class DataFolderPickerForm : DarkCardForm
         if (allowBack)
             footer.Controls.Add(_back);
 
-        // Docked controls lay out in reverse order of adding, so the footer and the Fill panel are
-        // added first and the Top-docked labels last; _intro therefore ends up on top. Changing
-        // this order changes the layout.
-        ContentPanel.Controls.Add(footer);
+        // Docked controls lay out in reverse order of adding, so the Fill panel is added first
+        // (docked last, into the space left), then the footer, and the Top-docked labels last;
+        // _intro therefore ends up on top. Changing this order changes the layout.
         ContentPanel.Controls.Add(choices);
+        ContentPanel.Controls.Add(footer);
         ContentPanel.Controls.Add(_spaceLabel);
         ContentPanel.Controls.Add(_effectiveNote);
         ContentPanel.Controls.Add(_intro);
@@ -144,8 +144,10 @@ public sealed class DataFolderPickerForm : DarkCardForm
         FormClosing += (_, e) =>
         {
             // Any close without OK or Cancel, such as Alt+F4, is refused, so the dialog can only
-            // be left through Continue or Back.
-            if (DialogResult is not (DialogResult.OK or DialogResult.Cancel))
+            // be left through Continue or Back. With no Back, Cancel comes only from the framework
+            // (Alt+F4 on a modal dialog), so it is refused too.
+            if (DialogResult is not (DialogResult.OK or DialogResult.Cancel)
+                || (DialogResult == DialogResult.Cancel && !allowBack))
                 e.Cancel = true;
         };
 

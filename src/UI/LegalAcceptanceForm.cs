@@ -141,12 +141,12 @@ public sealed class LegalAcceptanceForm : DarkCardForm
         _marketingOptOut.Dock = DockStyle.Fill;
         optOutArea.Controls.Add(_marketingOptOut);
 
-        // Docking is resolved in reverse z-order, so the bottom-docked buttons and opt-out strip
-        // are added before the fill panel to claim their space first; the intro, added last, docks
-        // at the very top.
+        // Docking is resolved in reverse z-order (the last added first), so the fill panel is
+        // added first and takes only the space that the bottom-docked opt-out strip and buttons
+        // and the intro, added last and docked at the very top, leave.
+        ContentPanel.Controls.Add(cardRows);
         ContentPanel.Controls.Add(buttons);
         ContentPanel.Controls.Add(optOutArea);
-        ContentPanel.Controls.Add(cardRows);
         ContentPanel.Controls.Add(_intro);
         // Runs a second time because the first call happens before the buttons exist; the null
         // checks in ApplyTexts cover that first pass.

@@ -307,17 +307,19 @@ public sealed class SupportRequestForm : DarkCardForm
             return;
         }
 
-        // Disabling Send and Add while the request runs stops a double submit and keeps the
-        // attachment list from changing mid-send.
+        // Disabling Send and Add while the request runs stops a double submit, and the request
+        // sends a copy of the attachment list, so removing a chip meanwhile does not change it
+        // mid-send.
         _sendBtn.Enabled = false;
         _addBtn.Enabled = false;
         SetStatus(Lang.T("support_sending"), false);
+        var attachments = _attachments.ToList();
 
         // The submit runs off the UI thread. The await resumes on the UI thread, so the controls
         // below can be updated directly.
         var (ok, message) = await Task.Run(() =>
         {
-            var success = SupportClient.TrySubmitTicket(_config, _type, email, body, _attachments, out var errorKey);
+            var success = SupportClient.TrySubmitTicket(_config, _type, email, body, attachments, out var errorKey);
             return (success, errorKey);
         });
 

@@ -88,10 +88,10 @@ internal sealed class TrayEducationTipsForm : DarkCardForm
         // every resize.
         _scroll.Resize += (_, _) => FitWrapWidths();
 
-        // Reverse dock order: intro on top, the fill scroll area in the middle, and the footer at
-        // the bottom.
-        ContentPanel.Controls.Add(footer);
+        // Reverse dock order: intro on top, the footer at the bottom, and the fill scroll area,
+        // added first and docked last, in the space between.
         ContentPanel.Controls.Add(_scroll);
+        ContentPanel.Controls.Add(footer);
         ContentPanel.Controls.Add(_intro);
 
         AcceptButton = _close;

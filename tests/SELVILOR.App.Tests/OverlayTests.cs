@@ -67,6 +67,14 @@ public sealed class OverlayTests
     }
 
     [Fact]
+    public void Rounded_paths_are_made_for_a_collapsed_control_too()
+    {
+        using var rect = DarkTheme.RoundedRect(new Rectangle(0, 0, 0, 20), 8);
+        using var path = DarkTheme.RoundedPath(new RectangleF(0, 0, 30, 0), 8f);
+        Assert.True(rect.PointCount > 0 && path.PointCount > 0);
+    }
+
+    [Fact]
     public void Redo_is_enabled_when_idle_with_a_kept_recording_and_in_redo_ready_only()
     {
         Assert.True(OverlayIndicatorForm.RedoEnabled(AppState.Idle, recordingAvailable: true));
