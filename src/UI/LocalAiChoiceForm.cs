@@ -164,10 +164,10 @@ public sealed class LocalAiChoiceForm : DarkCardForm
             footer.Controls.Add(_back);
 
         // Dock.Top controls stack in reverse order of adding. Adding intro last puts it at the
-        // top, and the Fill panel of choices is added right after the footer so it takes the space
-        // that remains.
-        ContentPanel.Controls.Add(footer);
+        // top, and the Fill panel of choices is added first, before the footer, so it is docked
+        // last and takes the space that remains.
         ContentPanel.Controls.Add(_choices);
+        ContentPanel.Controls.Add(footer);
         ContentPanel.Controls.Add(_spaceLabel);
         ContentPanel.Controls.Add(gpuCardPanel);
         ContentPanel.Controls.Add(_gpuWarning);
