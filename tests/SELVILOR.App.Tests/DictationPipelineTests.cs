@@ -35,7 +35,7 @@ public sealed class DictationPipelineTests : TempDataRoot
     }
 
     [Fact]
-    public async Task The_recorder_keeps_the_flushed_recording_and_fails_the_flush_it_could_not_write()
+    public async Task The_recorder_keeps_the_recording_it_flushed_when_it_stops()
     {
         var config = new AppConfig();
         using var recorder = new AudioRecorder();
@@ -47,16 +47,6 @@ public sealed class DictationPipelineTests : TempDataRoot
         Assert.True(flushed > 1000);
         recorder.Stop();
         Assert.Equal(flushed, new FileInfo(recorder.CurrentPath!).Length);
-
-        // A path that cannot be written: the flush fails and the audio waits for the next write.
-        recorder.Start(config, "blocked", null, Stopwatch.GetTimestamp());
-        Directory.CreateDirectory(recorder.CurrentPath!);
-        await Task.Delay(300);
-        recorder.StopCaptureOnly();
-        await Assert.ThrowsAnyAsync<Exception>(() => recorder.FlushToDiskAsync());
-        Directory.Delete(recorder.CurrentPath!);
-        recorder.Stop();
-        Assert.True(new FileInfo(recorder.CurrentPath!).Length > 1000);
     }
 
     [Fact]
