@@ -15,7 +15,8 @@ internal static class DedicatedGpuDetector
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Name, AdapterCompatibility, VideoProcessor FROM Win32_VideoController");
-            foreach (ManagementBaseObject obj in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementBaseObject obj in results)
             {
                 // Each result object is disposed even when the loop returns early.
                 using (obj)

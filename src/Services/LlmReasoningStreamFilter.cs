@@ -104,7 +104,7 @@ internal sealed class LlmReasoningStreamFilter
         int openAt = FindEarliestIndex(text, ThoughtChannelOpens);
         if (openAt >= 0)
         {
-            output.Append(StripControlTokens(text[..openAt]));
+            output.Append(StripControlTokens(InlineThink.Replace(text[..openAt], "")));
             string open = FindMatchingTag(text, openAt, ThoughtChannelOpens);
             _buffer.Remove(0, openAt + open.Length);
             _insideGemmaThoughtChannel = true;
@@ -140,16 +140,19 @@ internal sealed class LlmReasoningStreamFilter
         if (text.Length == 0)
             return "";
 
+        // Leftover turn markers are removed from the visible text with their role name, before
+        // the bare "<|turn>" close below would leave the name behind.
+        text = text
+            .Replace("<|turn>model", "", StringComparison.OrdinalIgnoreCase)
+            .Replace("<|turn>user", "", StringComparison.OrdinalIgnoreCase);
+
         foreach (var marker in ThoughtChannelOpens)
             text = text.Replace(marker, "", StringComparison.OrdinalIgnoreCase);
 
         foreach (var marker in ThoughtChannelCloses)
             text = text.Replace(marker, "", StringComparison.OrdinalIgnoreCase);
 
-        // Leftover turn markers are removed from the visible text.
-        return text
-            .Replace("<|turn>model", "", StringComparison.OrdinalIgnoreCase)
-            .Replace("<|turn>user", "", StringComparison.OrdinalIgnoreCase);
+        return text;
     }
 
     private static int FindEarliestIndex(string text, IEnumerable<string> tags)

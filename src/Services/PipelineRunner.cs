@@ -213,14 +213,13 @@ public sealed class PipelineRunner
                 throw new InvalidOperationException(Lang.T("error_translate_failed"));
             }
 
+            // This check runs before the text is delivered, so a rejected output is never pasted,
+            // and the timing record and the save below are skipped.
+            TranslateOutputGuard.RejectIfHungarianOutput(translated);
             var delivered = await TextDelivery.DeliverFullTextAsync(
                 config,
                 SentenceSpacing.Normalize(translated.Trim()),
                 ct);
-            // This check runs after the text has already been delivered. If the output is
-            // rejected, the timing record and the save below are skipped, but the paste is not
-            // undone.
-            TranslateOutputGuard.RejectIfHungarianOutput(delivered);
             translateSw.Stop();
             AppLogger.Info($"Translate delivered: {hungarianForTranslate.Length} → out {delivered.Length} chars, " +
                 $"{translateSw.Elapsed.TotalSeconds:F1} s");
