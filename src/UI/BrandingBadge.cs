@@ -108,10 +108,14 @@ public sealed class BrandingBadge : UserControl
 
     protected override void Dispose(bool disposing)
     {
-        // The bitmap was created here rather than borrowed, so the badge releases it; base
-        // disposal does not free a PictureBox image.
+        // The bitmap and the two label fonts were created here rather than borrowed, so the badge
+        // releases them; base disposal frees neither a PictureBox image nor a label's font.
         if (disposing)
+        {
             _logo.Image?.Dispose();
+            _name.Font.Dispose();
+            _version.Font.Dispose();
+        }
 
         base.Dispose(disposing);
     }

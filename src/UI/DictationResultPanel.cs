@@ -282,6 +282,7 @@ internal sealed class DictationResultPanel : DarkCardForm
 
             _text.Text = _result.Text;
             _meta.Text = _result.FormatMetaLine();
+            _hotkeys.Text = Lang.T("dictation_result_hotkeys");
             _incompleteWarning.Text = Lang.T("dictation_result_possibly_incomplete");
             _incompleteWarning.Visible = _result.PossiblyIncomplete;
         }

@@ -255,12 +255,12 @@ public sealed class FirstRunBootstrapForm : DarkCardForm
             _statusLabel.Text = Lang.T(status.MessageKey);
             // Clamped because setting ProgressBar.Value outside Minimum..Maximum throws.
             _progressBar.Value = Math.Clamp(status.Percent, 0, 100);
-            CardTitle = $"{Lang.T("bootstrap_title")} — {_progressBar.Value}%";
+            CardTitle = $"{Lang.T(_selectedModelOnly ? "bootstrap_title_local_model" : "bootstrap_title")} — {_progressBar.Value}%";
             while (_uiThrottle.TakePending() is { } pending)
             {
                 _statusLabel.Text = Lang.T(pending.MessageKey);
                 _progressBar.Value = Math.Clamp(pending.Percent, 0, 100);
-                CardTitle = $"{Lang.T("bootstrap_title")} — {_progressBar.Value}%";
+                CardTitle = $"{Lang.T(_selectedModelOnly ? "bootstrap_title_local_model" : "bootstrap_title")} — {_progressBar.Value}%";
             }
         }
     }

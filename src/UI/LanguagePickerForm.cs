@@ -56,8 +56,9 @@ public sealed class LanguagePickerForm : DarkCardForm
 
         FormClosing += (_, e) =>
         {
-            // Any close without a pick, such as Alt+F4, is cancelled.
-            if (DialogResult != DialogResult.OK)
+            // Any close without a pick, such as Alt+F4, is cancelled; a logoff or shutdown is let
+            // through.
+            if (DialogResult != DialogResult.OK && e.CloseReason != CloseReason.WindowsShutDown)
             {
                 e.Cancel = true;
             }

@@ -174,10 +174,11 @@ public sealed class LocalAiChoiceForm : DarkCardForm
         ContentPanel.Controls.Add(_intro);
 
         // Every close other than OK or Cancel is refused, including Alt+F4 and closing from the
-        // taskbar.
+        // taskbar. With no Back, Cancel comes only from the framework's modal close, so it is
+        // refused too.
         FormClosing += (_, e) =>
         {
-            if (DialogResult is DialogResult.OK or DialogResult.Cancel)
+            if (DialogResult is DialogResult.OK || (DialogResult is DialogResult.Cancel && allowBack))
                 return;
             e.Cancel = true;
         };

@@ -26,9 +26,9 @@ public sealed class LocalAiDownloadConfirmForm : DarkCardForm
         CardTitle = Lang.T("local_ai_download_confirm_title");
         ShowCloseButton = false;
         Width = 540;
-        // The extra 120 pixels make room for the warning label (44) and the GPU card host (96)
+        // The extra 140 pixels make room for the warning label (44) and the GPU card host (96)
         // shown only in the confirm case.
-        Height = _requiresGpuConfirm ? 360 : 240;
+        Height = _requiresGpuConfirm ? 380 : 240;
         MinimumSize = new Size(480, 236);
         TopMost = true;
 

@@ -38,6 +38,8 @@ public sealed class SupportRequestForm : DarkCardForm
         _type = string.Equals(type, "feature", StringComparison.OrdinalIgnoreCase) ? "feature" : "bug";
         _isBug = _type == "bug";
         CardTitle = Lang.T(_isBug ? "support_bug_title" : "support_feature_title");
+        // The tooltip is no component of the form, so it is released with it.
+        Disposed += (_, _) => _toolTip.Dispose();
         StartPosition = FormStartPosition.CenterParent;
         Width = 560;
         Height = 620;
