@@ -50,7 +50,7 @@ internal static class RawSpeechFillerCleanup
         // between commas.
         text = Regex.Replace(
             text,
-            @",\s*" + BeforeWord + "like" + AfterWord + @"\s*,",
+            @",\s*like\s*,",
             ", ",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         return text;

@@ -25,11 +25,14 @@ public sealed class FirstRunBootstrapForm : DarkCardForm
     /// <summary>Raised on the UI thread once the flow finishes and Success is final.</summary>
     public event EventHandler? BootstrapFinished;
 
+    /// <summary>The card's title: the local model's own when only that model is fetched.</summary>
+    private string TitleKey => _selectedModelOnly ? "bootstrap_title_local_model" : "bootstrap_title";
+
     public FirstRunBootstrapForm(AppConfig config, bool selectedModelOnly = false)
     {
         _config = config;
         _selectedModelOnly = selectedModelOnly;
-        CardTitle = Lang.T(selectedModelOnly ? "bootstrap_title_local_model" : "bootstrap_title");
+        CardTitle = Lang.T(TitleKey);
         ShowCloseButton = false;
         Width = 540;
         Height = 212;
@@ -255,12 +258,12 @@ public sealed class FirstRunBootstrapForm : DarkCardForm
             _statusLabel.Text = Lang.T(status.MessageKey);
             // Clamped because setting ProgressBar.Value outside Minimum..Maximum throws.
             _progressBar.Value = Math.Clamp(status.Percent, 0, 100);
-            CardTitle = $"{Lang.T(_selectedModelOnly ? "bootstrap_title_local_model" : "bootstrap_title")} — {_progressBar.Value}%";
+            CardTitle = $"{Lang.T(TitleKey)} — {_progressBar.Value}%";
             while (_uiThrottle.TakePending() is { } pending)
             {
                 _statusLabel.Text = Lang.T(pending.MessageKey);
                 _progressBar.Value = Math.Clamp(pending.Percent, 0, 100);
-                CardTitle = $"{Lang.T(_selectedModelOnly ? "bootstrap_title_local_model" : "bootstrap_title")} — {_progressBar.Value}%";
+                CardTitle = $"{Lang.T(TitleKey)} — {_progressBar.Value}%";
             }
         }
     }
