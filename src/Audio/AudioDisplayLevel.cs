@@ -7,11 +7,11 @@ internal static class AudioDisplayLevel
 {
     public static float MapPeakForDisplay(float rawPeak01)
     {
-        var r = Math.Clamp(rawPeak01, 0f, 1f);
+        var peak = Math.Clamp(rawPeak01, 0f, 1f);
         // With gain 3.25 and exponent 0.84, a raw peak of 0.1 shows about 0.39. Any peak from
         // about 0.31 upward fills fully.
-        var xa = Math.Min(1f, r * 3.25f);
-        return Math.Min(1f, MathF.Pow(xa, 0.84f));
+        var gained = Math.Min(1f, peak * 3.25f);
+        return Math.Min(1f, MathF.Pow(gained, 0.84f));
     }
 
     public static float Smooth(float previous, float incoming)
