@@ -46,14 +46,14 @@ public sealed class HotkeyChord : IEquatable<HotkeyChord>
             key = Keys.LWin;
 
         // When Windows is the trigger key, the Win flag stays false so Win is not listed twice.
-        var bigWin = key is Keys.LWin or Keys.RWin;
+        var winIsKey = key is Keys.LWin or Keys.RWin;
 
         return new HotkeyChord
         {
             Ctrl = ctrl,
             Shift = shift,
             Alt = alt,
-            Win = !bigWin && hasWin,
+            Win = !winIsKey && hasWin,
             Key = key,
         };
     }
