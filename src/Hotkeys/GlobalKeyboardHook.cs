@@ -207,16 +207,15 @@ internal sealed class GlobalKeyboardHook : IDisposable
         {
             var delayMs = AssemblyRetryDelaysMs[i];
             var isLast = i == AssemblyRetryDelaysMs.Length - 1;
-            var vk = triggerVk;
 
             // The zero-delay attempt is queued directly, so no sleep blocks the worker for it.
             if (delayMs == 0)
             {
-                HotkeyActionThread.Shared.Enqueue(() => TryAssemblyAttempt(generation, vk, isLast));
+                HotkeyActionThread.Shared.Enqueue(() => TryAssemblyAttempt(generation, triggerVk, isLast));
                 continue;
             }
 
-            HotkeyActionThread.Shared.ScheduleDelayed(delayMs, () => TryAssemblyAttempt(generation, vk, isLast));
+            HotkeyActionThread.Shared.ScheduleDelayed(delayMs, () => TryAssemblyAttempt(generation, triggerVk, isLast));
         }
     }
 
@@ -286,12 +285,11 @@ internal sealed class GlobalKeyboardHook : IDisposable
                 Interlocked.Increment(ref _assemblyGeneration);
                 AppLogger.Info($"Win-key hotkey: {action}");
 
-                var id = action;
                 // The event is copied to a local before the null check, so an unsubscribe racing
                 // with it cannot leave a null handler to invoke.
                 var handler = WinChordTriggered;
                 if (handler != null)
-                    HotkeyActionThread.Shared.Enqueue(() => handler(id));
+                    HotkeyActionThread.Shared.Enqueue(() => handler(action));
                 return true;
             }
         }
