@@ -473,8 +473,7 @@ public sealed class SessionManager
                 // A failed estimate gives 0 seconds rather than stopping processing.
                 var totalSec = ReportEta(profile, path);
 
-                Action<string>? progressCallback = null;
-                var progress = new Progress<string>(progressCallback ??= msg => Notify?.Invoke(msg, false));
+                var progress = new Progress<string>(msg => Notify?.Invoke(msg, false));
                 await _pipeline.RunAsync(profile, path, AppHost.Instance.Config, progress, ct, true);
 
                 if (isRedo) RedoSucceeded?.Invoke();
@@ -584,7 +583,7 @@ public sealed class SessionManager
     {
         var maxMin = RecordingLimits.MaxRecordingMinutes;
         // Must match the maxDurationSeconds passed to the recorder.
-        AppLogger.Info($"Recording auto-stop: max {900}s");
+        AppLogger.Info("Recording auto-stop: max 900s");
         try
         {
             AppHost.Instance.RunOnUi(() =>
