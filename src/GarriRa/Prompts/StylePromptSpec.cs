@@ -325,12 +325,12 @@ internal static class StylePromptSpec
         // quotes. Hungarian dictation, in both "hu" and "translate" mode, gets the Hungarian
         // opening „ and closing ” pair. For example, "translate" renders an input as „küldd el a
         // csehországi címet”.
-        var (iq, oq) = mode == "en" ? ('"', '"') : ('„', '”');
+        var (inputOpen, inputClose) = mode == "en" ? ('"', '"') : ('„', '”');
         // The output quotes depend on the language of the output. Only "hu" produces Hungarian
         // output, so it alone gets „…”. "translate" outputs are English, so they get straight
         // quotes even though their inputs are curly. This matches the quoting used in the rule
         // texts, where Hungarian phrases are curly and English renderings are straight.
-        var (rq, cq) = hu ? ('„', '”') : ('"', '"');   // quotes around the outputs
+        var (outputOpen, outputClose) = hu ? ('„', '”') : ('"', '"');   // quotes around the outputs
 
         // "translate" adds "(Hungarian)" to the input label so the model can tell the source
         // language from the English output lines that follow. "en" and any other non-"hu" mode use
@@ -357,14 +357,14 @@ internal static class StylePromptSpec
             // Examples are numbered from 1 in the prompt, while n counts from 0. For
             // TranslateExamples the last item is "Example 7", the place-adjective case.
             lines.Add($"{exampleLabel} {n + 1}");
-            lines.Add($"{inputLabel}: {iq}{ex.Input}{oq}");
+            lines.Add($"{inputLabel}: {inputOpen}{ex.Input}{inputClose}");
             // With contrast on, each input is followed by both renderings, friendly first. The
             // model then sees how the same message differs between the styles, and the selected
             // style does not matter.
             if (contrast)
             {
-                lines.Add($"{friendlyLabel}: {rq}{ex.Friendly}{cq}");
-                lines.Add($"{businessLabel}: {rq}{ex.Business}{cq}");
+                lines.Add($"{friendlyLabel}: {outputOpen}{ex.Friendly}{outputClose}");
+                lines.Add($"{businessLabel}: {outputOpen}{ex.Business}{outputClose}");
             }
             else
             {
@@ -372,7 +372,7 @@ internal static class StylePromptSpec
                 // the same rule as Label and StyleDefinition, where everything that is not
                 // "business" counts as friendly.
                 var output = style == "business" ? ex.Business : ex.Friendly;
-                lines.Add($"{outputLabel}: {rq}{output}{cq}");
+                lines.Add($"{outputLabel}: {outputOpen}{output}{outputClose}");
             }
         }
         // The lines are joined with "\n" rather than Environment.NewLine, so the prompt text is
