@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace SELVILOR.App.Services;
 
 /// <summary>
-/// Transcript gate for known noise artefacts (PROMPT-81).
+/// Transcript gate for known noise artefacts.
 /// Any segment with foreign script or a repetition loop rejects the whole
 /// transcript as UNCLEAR; otherwise silent or suspicious segments are dropped.
 /// </summary>
@@ -41,7 +41,7 @@ internal static class HallucinationGate
         bool hungarianLang = string.Equals(lang, "hu", StringComparison.OrdinalIgnoreCase);
         bool englishLang = string.Equals(lang, "en", StringComparison.OrdinalIgnoreCase);
 
-        // PROMPT-86 pre-check: ha BÁRMELY szegmens tartalmaz loop-n gramot
+        // Pre-check: ha BÁRMELY szegmens tartalmaz loop-n gramot
         // VAGY idegen latin-script írást, az egész átirat garbage → UNCLEAR.
         foreach (var seg in segments)
         {
@@ -127,7 +127,7 @@ internal static class HallucinationGate
         return GateResult.Kept(text);
     }
 
-    // PROMPT-86: idegen írás detektor. ASCII betűk rendben vannak; nem-latin
+    // Idegen írás detektor. ASCII betűk rendben vannak; nem-latin
     // betű azonnal idegen; a nyelvre nem jellemző ékezetes latin betűkből
     // kettő már idegennek számít.
     internal static bool ContainsForeignScript(string text, bool hungarian)
@@ -159,7 +159,7 @@ internal static class HallucinationGate
         return false;
     }
 
-    // PROMPT-85: non-terminating greedy-decode n-gram loop.
+    // Non-terminating greedy-decode n-gram loop.
     // True only when the SAME 2–5 word phrase repeats ≥3× AND ≥LoopMinCoverage of
     // transcript words sit inside those repeats (loop dominance), so a
     // legit "no no no no" soft-repeat does not qualify.
@@ -210,7 +210,7 @@ internal static class HallucinationGate
         return false;
     }
 
-    // PROMPT-85b: single-word immediate-repeat loop (≥4), whitelisted fillers excepted.
+    // Single-word immediate-repeat loop (≥4), whitelisted fillers excepted.
     internal static bool HasSingleWordLoop(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return false;

@@ -3,7 +3,7 @@ using SELVILOR.App.Localization;
 
 namespace SELVILOR.App.Services;
 
-/// <summary>Single place for system-tab tier copy (PROMPT-90b).</summary>
+/// <summary>Single place for system-tab tier copy.</summary>
 public static class HardwareBenchDisplay
 {
     public static string FormatDetectedMachineLabel(SELVILOR.App.Config.AppConfig config)

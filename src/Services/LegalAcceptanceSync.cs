@@ -4,13 +4,13 @@ using SELVILOR.App.Config;
 namespace SELVILOR.App.Services;
 
 /// <summary>
-/// Fire-and-forget legal-acceptance sync to the Worker (D-14, D-14b).
+/// Fire-and-forget legal-acceptance sync to the Worker.
 ///
 /// Derived state: the local `Legal` block in config.yaml is the source of truth
 /// (written by the legal gate + marketing-consent toggle). A state file records the
 /// `Fingerprint` last confirmed by the Worker — the sync is skipped while
 /// they match, and re-attempted on the next launch/change otherwise (soft: a failure
-/// never blocks app use, D-14).
+/// never blocks app use).
 /// </summary>
 public static class LegalAcceptanceSync
 {

@@ -17,7 +17,7 @@ public enum LegalDocumentKind
 }
 
 /// <summary>
-/// EULA / Privacy / Third-party documents (tray "View conditions" entry, §6). Resolved
+/// EULA / Privacy / Third-party documents (tray "View conditions" entry). Resolved
 /// from the install folder first, then the user-data folder:
 /// <c>content/legal/{name}.{hu|en}.txt</c> — the matching
 /// language version (fallback: HU). Versioning: <c>Documents/EulaVersion.md</c> +

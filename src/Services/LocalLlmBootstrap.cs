@@ -7,7 +7,6 @@ namespace SELVILOR.App.Services;
 /// build-GITIGNORED <c>bin/engines/llama/</c> kötegből települ (commitolt binárisok
 /// NINCSENEK, a llama.cpp szervere a kiadási csomag tartalma); a GGUF-ok a
 /// katalógusból on-demand letöltődnek.
-/// Referencia: stories/voice-writer/14-sajat-ai-backend.md §3.
 /// </summary>
 public static class LocalLlmBootstrap
 {

@@ -4,7 +4,6 @@ namespace SELVILOR.App.Services;
 
 /// <summary>
 /// Az utolsó-felvétel újrafeldolgozásának rendelkezésre állása.
-/// Referencia: stories/voice-writer/08-utolso-felvetel-ujrafeldolgozasa.md
 /// </summary>
 internal static class RedoAvailability
 {
@@ -13,8 +12,8 @@ internal static class RedoAvailability
         => Check(config, out var recording) is null ? recording : null;
 
     /// <summary>
-    /// Az elérhetetlenségi ok fordítókulcsa, vagy <c>null</c> ha elérhető. A §4
-    /// rangsora: (1) kimeneti beállítás, (2) felvétel megléte ≤ 24 óra; az első
+    /// Az elérhetetlenségi ok fordítókulcsa, vagy <c>null</c> ha elérhető. A
+    /// rangsor: (1) kimeneti beállítás, (2) felvétel megléte ≤ 24 óra; az első
     /// nem teljesülő feltétel kulcsa kerül a hibaüzenetbe.
     /// </summary>
     public static string? UnavailableReasonKey(AppConfig config)
