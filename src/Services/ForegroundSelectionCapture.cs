@@ -125,10 +125,9 @@ internal static class ForegroundSelectionCapture
     /// </summary>
     static bool PollForSequenceChange(uint seqBefore, out uint seqAfter, out long elapsedMs)
     {
-        const int TimeoutMs = 1000;
         var sw = System.Diagnostics.Stopwatch.StartNew();
         seqAfter = seqBefore;
-        while (sw.ElapsedMilliseconds < TimeoutMs)
+        while (sw.ElapsedMilliseconds < SeqPollTimeoutMs)
         {
             System.Threading.Thread.Sleep(SeqPollIntervalMs);
             seqAfter = NativeMethods.GetClipboardSequenceNumber();
@@ -166,9 +165,8 @@ internal static class ForegroundSelectionCapture
         }
         catch (Exception ex) { AppLogger.Warn("QuickAdd capture: modifier neutralize failed: " + ex.Message); }
 
-        const int Timeout = 500;
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        while (sw.ElapsedMilliseconds < Timeout)
+        while (sw.ElapsedMilliseconds < ReleaseWaitTimeoutMs)
         {
             var ctrlDown = IsAnyDown(NativeMethods.VK_CONTROL, NativeMethods.VK_LCONTROL, NativeMethods.VK_RCONTROL);
             var altDown = IsAnyDown(NativeMethods.VK_MENU, NativeMethods.VK_LMENU, NativeMethods.VK_RMENU);
