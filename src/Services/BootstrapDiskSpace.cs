@@ -15,6 +15,7 @@ internal static class BootstrapDiskSpace
     /// </summary>
     public const long SafetyBufferBytes = 1_000_000_000;
     public const long WhisperEngineBytes = 120_000_000;
+    public const long WhisperModelBytes = 834_000_000;
     public const long LlamaEngineBytes = 150_000_000;
 
     /// <summary>
@@ -28,7 +29,7 @@ internal static class BootstrapDiskSpace
         if (plan.NeedsWhisperEngine)
             required += WhisperEngineBytes;
         if (plan.NeedsWhisperModel)
-            required += 834_000_000;
+            required += WhisperModelBytes;
         if (plan.NeedsLlamaEngine)
             required += LlamaEngineBytes;
         foreach (var model in plan.MissingLlmModels)

@@ -11,7 +11,6 @@ namespace SELVILOR.App.Services;
 internal sealed class BootstrapDownloadProgress(Action<BootstrapStatus> report)
 {
     private const string MessageKey = "bootstrap_downloading";
-    private const long WhisperModelBytes = 834_000_000;
 
     private readonly object _gate = new();
     private readonly List<(BootstrapPhase Phase, long Weight)> _steps = new();
@@ -21,7 +20,7 @@ internal sealed class BootstrapDownloadProgress(Action<BootstrapStatus> report)
 
     public void PlanWhisperEngine() => _steps.Add((BootstrapPhase.Engine, BootstrapDiskSpace.WhisperEngineBytes));
 
-    public void PlanWhisperModel() => _steps.Add((BootstrapPhase.Model, WhisperModelBytes));
+    public void PlanWhisperModel() => _steps.Add((BootstrapPhase.Model, BootstrapDiskSpace.WhisperModelBytes));
 
     public void PlanLlamaEngine() => _steps.Add((BootstrapPhase.LlmEngine, BootstrapDiskSpace.LlamaEngineBytes));
 
