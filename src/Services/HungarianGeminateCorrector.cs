@@ -171,8 +171,7 @@ internal static class HungarianGeminateCorrector
             if (i + 1 >= word.Length || word[i + 1] != c)
             {
                 // For example, "hal" at i=2 gives "hall".
-                string c1 = word[..(i + 1)] + c + word[(i + 1)..];
-                AddCandidate(c1, seen, results);
+                AddCandidate(word[..(i + 1)] + c + word[(i + 1)..], seen, results);
             }
 
             // Undouble it: ...XX... → ...X (only if actually geminated)
@@ -180,8 +179,7 @@ internal static class HungarianGeminateCorrector
             {
                 // For example, "hall" at i=2 gives "hal"; at i=3 the next-char check skips a
                 // second removal.
-                string c2 = word[..i] + word[(i + 1)..];
-                AddCandidate(c2, seen, results);
+                AddCandidate(word[..i] + word[(i + 1)..], seen, results);
             }
         }
 
@@ -199,8 +197,7 @@ internal static class HungarianGeminateCorrector
                 {
                     // This is skipped when the digraph is already preceded by its doubled letter,
                     // which stops "ggy" from becoming "gggy".
-                    string c1 = word[..idx] + doubled + word[(idx + digraph.Length)..];
-                    AddCandidate(c1, seen, results);
+                    AddCandidate(word[..idx] + doubled + word[(idx + digraph.Length)..], seen, results);
                 }
                 idx++;
             }
@@ -211,8 +208,7 @@ internal static class HungarianGeminateCorrector
             while ((idx = word.IndexOf(doubled, idx, StringComparison.Ordinal)) >= 0)
             {
                 // doubled -> digraph (e.g. "ggy" -> "gy")
-                string c2 = word[..idx] + digraph + word[(idx + doubled.Length)..];
-                AddCandidate(c2, seen, results);
+                AddCandidate(word[..idx] + digraph + word[(idx + doubled.Length)..], seen, results);
                 idx++;
             }
         }
@@ -363,7 +359,7 @@ internal static class HungarianGeminateCorrector
     /// <summary>
     /// Digraph ↔ doubled-digraph pairs.
     /// </summary>
-    private static readonly (string base_, string doubled)[] Digraphs =
+    private static readonly (string digraph, string doubled)[] Digraphs =
     [
         ("dzs", "ddzs"), // d+dzs
         ("dz",  "ddz"),  // d+dz
