@@ -68,7 +68,7 @@ public static class LocalLlmWarmHost
         // itself.
         if (LocalLlmWarmRules.ShouldPreloadTextGemmaOnRecording(config, profileId))
         {
-            EnsureModelLoadIfNeededAsync(config);
+            EnsureModelLoadStartedIfNeeded(config);
             if (LocalLlmChatClient.IsModelLoaded(config.Ai.LocalModel))
                 ResetIdleUnloadTimer();
             return;
@@ -121,7 +121,7 @@ public static class LocalLlmWarmHost
         if (IsServerSwapInProgress)
             return;
 
-        EnsureServerAsync(config);
+        EnsureServerStarted(config);
         EnsureModelFilePrewarmStarted(config);
 
         if (LocalLlmChatClient.IsModelLoaded(config.Ai.LocalModel))
@@ -213,7 +213,7 @@ public static class LocalLlmWarmHost
         if (LocalLlmChatClient.IsSharedRunning)
             return;
 
-        EnsureServerAsync(config);
+        EnsureServerStarted(config);
 
         Task? startTask;
         lock (State.Gate)
@@ -228,7 +228,7 @@ public static class LocalLlmWarmHost
 
     private static async Task WaitModelLoadTaskAsync(AppConfig config, CancellationToken ct)
     {
-        EnsureModelLoadAsync(config);
+        EnsureModelLoadStarted(config);
 
         Task? loadTask;
         lock (State.Gate)
@@ -238,7 +238,7 @@ public static class LocalLlmWarmHost
             await loadTask.WaitAsync(ct).ConfigureAwait(false);
     }
 
-    private static void EnsureServerAsync(AppConfig config)
+    private static void EnsureServerStarted(AppConfig config)
     {
         lock (State.Gate)
         {
@@ -252,7 +252,7 @@ public static class LocalLlmWarmHost
         }
     }
 
-    private static void EnsureModelLoadAsync(AppConfig config)
+    private static void EnsureModelLoadStarted(AppConfig config)
     {
         lock (State.Gate)
         {
@@ -264,12 +264,12 @@ public static class LocalLlmWarmHost
         }
     }
 
-    private static void EnsureModelLoadIfNeededAsync(AppConfig config)
+    private static void EnsureModelLoadStartedIfNeeded(AppConfig config)
     {
         if (LocalLlmChatClient.IsModelLoaded(config.Ai.LocalModel))
             return;
 
-        EnsureModelLoadAsync(config);
+        EnsureModelLoadStarted(config);
     }
 
     private static bool NeedsModelFilePrewarm(AppConfig config) =>
