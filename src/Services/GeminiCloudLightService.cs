@@ -203,8 +203,7 @@ public sealed class GeminiCloudLightService
         try
         {
             using var reader = new AudioFileReader(wavPath);
-            var totalMs = reader.TotalTime.TotalMilliseconds;
-            return (int)Math.Round(totalMs);
+            return (int)Math.Round(reader.TotalTime.TotalMilliseconds);
         }
         catch
         {

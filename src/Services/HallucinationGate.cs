@@ -123,8 +123,7 @@ internal static class HallucinationGate
             AppLogger.Info($"Hallucination gate: {segments.Count} seg → kept {kept.Count}{dims} {string.Join(" ", stats)}");
         }
 
-        string text = string.Join(" ", kept).Trim();
-        return GateResult.Kept(text);
+        return GateResult.Kept(string.Join(" ", kept).Trim());
     }
 
     // Idegen írás detektor. ASCII betűk rendben vannak; nem-latin

@@ -248,8 +248,7 @@ public sealed class PipelineRunner
         IProgress<string>? progress,
         CancellationToken ct)
     {
-        var overlayPhase = PipelineProgress.ResolveCloudLightOverlayPhase(profile);
-        PipelineProgress.ReportPhase(progress, overlayPhase);
+        PipelineProgress.ReportPhase(progress, PipelineProgress.ResolveCloudLightOverlayPhase(profile));
         AppLogger.Info(DictationProfile.IsTranslate(profile.Id) ? Lang.T("progress_translate") : Lang.T("progress_refine"));
 
         var cloudResult = await _cloudLight.ProcessAsync(wavPath, profile, config, ct);
