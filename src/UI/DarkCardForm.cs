@@ -89,7 +89,7 @@ public class DarkCardForm : Form
         _accentStrip = new Panel
         {
             Dock = DockStyle.Left,
-            Width = 3,
+            Width = DarkTheme.AccentStripWidth,
             BackColor = DarkTheme.Accent,
         };
 
@@ -330,7 +330,7 @@ public class DarkCardForm : Form
         var previousSmoothing = g.SmoothingMode;
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
-        using (var outline = DarkTheme.RoundedPath(new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), 12f))
+        using (var outline = DarkTheme.RoundedPath(new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), DarkTheme.CornerRadius))
         using (var pen = new Pen(DarkTheme.Hairline))
             g.DrawPath(pen, outline);
 
@@ -351,7 +351,7 @@ public class DarkCardForm : Form
         if (Width <= 0 || Height <= 0)
             return;
 
-        using var path = DarkTheme.RoundedRect(new Rectangle(0, 0, Width, Height), 12);
+        using var path = DarkTheme.RoundedRect(new Rectangle(0, 0, Width, Height), DarkTheme.CornerRadius);
         // The region clips the window to the rounded shape.
         Region = new Region(path);
     }
@@ -598,7 +598,7 @@ internal sealed class DarkTitleBar : Panel
     {
         _owner = owner;
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);
-        Height = 42;
+        Height = DarkTheme.TitleBarHeight;
         BackColor = DarkTheme.Surface;
         _title = new Label
         {

@@ -53,7 +53,7 @@ internal sealed class DictationResultPanel : DarkCardForm
         _meta = new Label
         {
             AutoSize = true,
-            MaximumSize = new System.Drawing.Size(500 - 40, 0),
+            MaximumSize = new System.Drawing.Size(DefaultPanelWidth - 40, 0),
             ForeColor = DarkTheme.TextMuted,
             Font = DarkTheme.UiFont
         };
@@ -61,7 +61,7 @@ internal sealed class DictationResultPanel : DarkCardForm
         _incompleteWarning = new Label
         {
             AutoSize = true,
-            MaximumSize = new System.Drawing.Size(500 - 40, 0),
+            MaximumSize = new System.Drawing.Size(DefaultPanelWidth - 40, 0),
             ForeColor = DarkTheme.Warning,
             Font = DarkTheme.UiFont,
             Margin = new Padding(
@@ -75,7 +75,7 @@ internal sealed class DictationResultPanel : DarkCardForm
         _hotkeys = new Label
         {
             AutoSize = true,
-            MaximumSize = new System.Drawing.Size(500 - 40, 0),
+            MaximumSize = new System.Drawing.Size(DefaultPanelWidth - 40, 0),
             ForeColor = DarkTheme.TextMuted,
             Font = DarkTheme.UiFont,
             Margin = new Padding(
