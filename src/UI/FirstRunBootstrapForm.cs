@@ -174,7 +174,7 @@ public sealed class FirstRunBootstrapForm : DarkCardForm
             // 1_000_000_000 bytes (about 1 GB) is passed with the data root, presumably so
             // disk-space failures get their own message.
             DependencyBootstrap.LastError = BootstrapDiskSpace.MapBootstrapException(
-                ex, 1_000_000_000L, AppPaths.DataRoot);
+                ex, BootstrapDiskSpace.SafetyBufferBytes, AppPaths.DataRoot);
             AppLogger.Error($"Bootstrap: {ex}");
             if (ex.InnerException is not null)
             {
