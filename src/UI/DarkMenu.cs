@@ -205,10 +205,9 @@ namespace SELVILOR.App.UI
             var font = DarkTheme.UiFont;
             var color = e.Item.Enabled ? DarkTheme.TextPrimary : DarkTheme.TextMuted;
 
-            var itemPaddingTop = e.Item.Padding.Top;
             // Text is anchored at the row's top padding rather than centred, and the box is never
             // shorter than the font height plus 2.
-            var rect = new Rectangle(e.TextRectangle.X, itemPaddingTop, e.TextRectangle.Width,
+            var rect = new Rectangle(e.TextRectangle.X, e.Item.Padding.Top, e.TextRectangle.Width,
                                      Math.Max(font.Height + 2, e.TextRectangle.Height));
             TextRenderer.DrawText(e.Graphics, e.Text, font, rect, color,
                 TextFormatFlags.Left | TextFormatFlags.NoPrefix |

@@ -161,7 +161,7 @@ public sealed class DataFolderPickerForm : DarkCardForm
 
     private static Button CreateChoiceButton()
     {
-        var btn = new Button
+        return new Button
         {
             AutoSize = false,
             Width = 512,
@@ -170,7 +170,6 @@ public sealed class DataFolderPickerForm : DarkCardForm
             TextAlign = ContentAlignment.MiddleLeft,
             Padding = new Padding(16, 12, 16, 12),
         };
-        return btn;
     }
 
     private void SelectDefault()
@@ -236,8 +235,7 @@ public sealed class DataFolderPickerForm : DarkCardForm
             _spaceLabel.ForeColor = DarkTheme.TextMuted;
         }
 
-        var writable = DataRootSettings.IsWritable(effective);
-        _continue.Enabled = writable;
+        _continue.Enabled = DataRootSettings.IsWritable(effective);
     }
 
     private void TryContinue()

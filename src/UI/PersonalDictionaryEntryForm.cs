@@ -35,7 +35,6 @@ internal sealed class PersonalDictionaryEntryForm : DarkCardForm
         // go to the To field so the user types the replacement directly.
         _focusToOnShow = isNew && !string.IsNullOrEmpty(source?.From) && string.IsNullOrEmpty(source?.To);
         // The source is only read, never modified; the result is always a new Entry object.
-        var existing = source;
         CardTitle = Lang.T(isNew ? "dictionary_entry_add_title" : "dictionary_entry_edit_title");
         Width = 480;
         Height = 380;
@@ -57,13 +56,13 @@ internal sealed class PersonalDictionaryEntryForm : DarkCardForm
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(0, 2, 0, 12),
-            Text = existing?.From ?? "",
+            Text = source?.From ?? "",
         };
         _toBox = new TextBox
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(0, 2, 0, 12),
-            Text = existing?.To ?? "",
+            Text = source?.To ?? "",
         };
 
         _matchBox = MakeCombo(
@@ -79,9 +78,9 @@ internal sealed class PersonalDictionaryEntryForm : DarkCardForm
 
         // Missing or unknown stored values are normalized first, and SelectValue falls back to the
         // first item, so every combo always has a selection.
-        SelectValue(_matchBox, UserDictionaryDefaults.NormalizeMatch(existing?.Match));
-        SelectValue(_caseBox, UserDictionaryDefaults.NormalizeCase(existing?.Case));
-        SelectValue(_languageBox, UserDictionaryDefaults.NormalizeLanguage(existing?.Language));
+        SelectValue(_matchBox, UserDictionaryDefaults.NormalizeMatch(source?.Match));
+        SelectValue(_caseBox, UserDictionaryDefaults.NormalizeCase(source?.Case));
+        SelectValue(_languageBox, UserDictionaryDefaults.NormalizeLanguage(source?.Language));
 
         var row = 0;
         AddRow(table, ref row, "dictionary_field_from", _fromBox);

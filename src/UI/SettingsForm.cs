@@ -1743,8 +1743,7 @@ public sealed class SettingsForm : DarkCardForm
     {
         // A deep copy made by reloading from the snapshot with migration, so the clone also
         // carries migrated fields.
-        var cloned = ConfigService.LoadFromSnapshot(source);
-        return cloned;
+        return ConfigService.LoadFromSnapshot(source);
     }
 
     private static string FormatHotkeyDisplay(IReadOnlyList<string> keys)

@@ -72,8 +72,7 @@ internal sealed class SupportIdFooter : Panel
         // so the copy button sits right after the id and no fixed width clips or pads it.
         row.Layout += (_, _) =>
         {
-            var w = TextRenderer.MeasureText(_supportId!, idBox.Font).Width + 4;
-            idBox.Width = w;
+            idBox.Width = TextRenderer.MeasureText(_supportId!, idBox.Font).Width + 4;
         };
 
         var copyButton = new CopyIconButton(Lang.T("support_id_copy"))

@@ -79,8 +79,7 @@ internal sealed class TrayEducationTipsForm : DarkCardForm
         for (int i = 0; i < tips.Count; i++)
         {
             _stack.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            DarkSurfacePanel card = BuildTipCard(tips[i]);
-            _stack.Controls.Add(card, 0, i);
+            _stack.Controls.Add(BuildTipCard(tips[i]), 0, i);
         }
 
         _scroll.Controls.Add(_stack);
