@@ -1369,7 +1369,7 @@ public sealed class SettingsForm : DarkCardForm
         // selection.
         box.SelectedItem = box.Items.Cast<CloudModelItem>()
                                .FirstOrDefault(i => i.Value == selected)
-                           ?? (object)box.Items[0];
+                           ?? box.Items[0];
     }
 
     private void RefreshCloudModelSelection()
@@ -1398,7 +1398,7 @@ public sealed class SettingsForm : DarkCardForm
             box.Items.Add(new LocalModelItem(definition.Id, definition.SettingsLangKey));
         box.SelectedItem = box.Items.Cast<LocalModelItem>()
                                .FirstOrDefault(i => i.Value == selected)
-                           ?? (object)box.Items[0];
+                           ?? box.Items[0];
     }
 
     private void RefreshLocalModelSelection()
@@ -1433,7 +1433,7 @@ public sealed class SettingsForm : DarkCardForm
         var configured = OverlayScale.Normalize(_workingCopy.Ui.Overlay.ScalePercent);
         box.SelectedItem = box.Items.Cast<OverlayScaleItem>()
                                .FirstOrDefault(i => i.Percent == configured)
-                           ?? (object)box.Items[0];
+                           ?? box.Items[0];
     }
 
     private void OpenLegalNotices()
