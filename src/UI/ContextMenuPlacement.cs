@@ -15,9 +15,9 @@ internal static class ContextMenuPlacement
     public static void ShowBelowControl(ContextMenuStrip menu, Control anchor)
     {
         var anchorScreenPoint = anchor.PointToScreen(Point.Empty);
-        var parentBelowScreenPoint = anchor.PointToScreen(new Point(0, anchor.Height));
+        var anchorBelowScreenPoint = anchor.PointToScreen(new Point(0, anchor.Height));
         var menuSize = GetPreferredMenuSize(menu);
-        var topLeft = ResolveTopLeft(parentBelowScreenPoint, anchorScreenPoint, menuSize, preferBelow: true);
+        var topLeft = ResolveTopLeft(anchorBelowScreenPoint, anchorScreenPoint, menuSize, preferBelow: true);
         menu.Show(topLeft);
     }
 

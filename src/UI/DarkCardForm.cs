@@ -272,15 +272,15 @@ public class DarkCardForm : Form
 
     private void FitToWorkingArea()
     {
-        var screen = Screen.FromPoint(Cursor.Position).WorkingArea;
-        if (screen.Width <= 0 || screen.Height <= 0)
+        var workingArea = Screen.FromPoint(Cursor.Position).WorkingArea;
+        if (workingArea.Width <= 0 || workingArea.Height <= 0)
             return;
 
-        var fitted = ClampSizeToWorkingArea(Size, MinimumSize, screen.Size);
+        var fitted = ClampSizeToWorkingArea(Size, MinimumSize, workingArea.Size);
         if (fitted != Size)
             Size = fitted;
 
-        Location = ClampLocationToWorkingArea(Location, Size, screen);
+        Location = ClampLocationToWorkingArea(Location, Size, workingArea);
     }
 
     internal static Size ClampSizeToWorkingArea(Size desired, Size minimum, Size workingArea)

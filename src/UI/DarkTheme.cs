@@ -347,8 +347,8 @@ namespace SELVILOR.App.UI
             // dy 10, dx Sqrt(225 - 100) ≈ 11.18, inset Ceiling(3.82) = 4.
             float r = capsuleHeight / 2f;
             // Distances beyond the radius are clamped to it, where the inset becomes 0.
-            int inset = Math.Clamp(distanceFromEdge, 0, (int)r);
-            float dy = r - inset;
+            int distance = Math.Clamp(distanceFromEdge, 0, (int)r);
+            float dy = r - distance;
             float dx = (float)Math.Sqrt(Math.Max(0, r * r - dy * dy));
             return (int)Math.Ceiling(r - dx);
         }
