@@ -216,7 +216,7 @@ internal static class HallucinationGate
 
         var words = Regex.Matches(text.ToLowerInvariant(), @"[\p{L}\p{N}]+")
             .Select(m => m.Value).ToList();
-        if (words.Count < 4) return false;
+        if (words.Count < SingleWordLoopMinRepeats) return false;
 
         // The check needs four identical words in a row. "x x x y x" does not trip it, because the
         // run resets when a different word appears.
