@@ -319,7 +319,7 @@ public sealed class SupportRequestForm : DarkCardForm
 
         // The submit runs off the UI thread. The await resumes on the UI thread, so the controls
         // below can be updated directly.
-        var (ok, message) = await Task.Run(() =>
+        var (ok, failureKey) = await Task.Run(() =>
         {
             var success = SupportClient.TrySubmitTicket(_config, _type, email, body, attachments, out var errorKey);
             return (success, errorKey);
@@ -331,7 +331,7 @@ public sealed class SupportRequestForm : DarkCardForm
             _addBtn.Enabled = true;
             // The error key from SupportClient is looked up as a localization key, with a generic
             // message when it is null.
-            SetStatus(Lang.T(message ?? "support_send_failed"), true);
+            SetStatus(Lang.T(failureKey ?? "support_send_failed"), true);
             return;
         }
 
