@@ -2663,7 +2663,7 @@ public sealed class AppHost : ApplicationContext
             var config = Config;
             var (fetchOk, entries) = await Task.Run(() =>
                 SupportInboxClient.TryFetch(config, null, out var parsed)
-                    ? (true, (IReadOnlyList<SupportInboxEntry>)parsed)
+                    ? (true, parsed)
                     : (false, (IReadOnlyList<SupportInboxEntry>)Array.Empty<SupportInboxEntry>())).ConfigureAwait(false);
 
             if (!fetchOk || entries.Count == 0)
