@@ -1250,10 +1250,10 @@ public sealed class SettingsForm : DarkCardForm
             _localModelLabel.Visible = showLocalModel;
         }
 
-        RefreshAsrEngineCombo();
+        RefreshAsrEngineSelection();
     }
 
-    private void RefreshAsrEngineCombo()
+    private void RefreshAsrEngineSelection()
     {
         var selected = WhisperProfileDefaults.NormalizeSelection(
             _workingCopy.Engine.Asr.Performance.SpeedProfile);
@@ -1528,7 +1528,7 @@ public sealed class SettingsForm : DarkCardForm
         NormalizeWorkingCopyFields();
         RuntimeProfileResolver.SyncAsrBackendFromRuntimeProfile(_workingCopy);
         HardwareSuggestionService.EnforceBackendRules(_workingCopy);
-        RefreshAsrEngineCombo();
+        RefreshAsrEngineSelection();
         ConfigSaved?.Invoke(_workingCopy);
         // Runs after the host received the config, so the sync sees the saved acceptance data.
         LegalAcceptanceSync.TrySyncInBackground(_workingCopy);
