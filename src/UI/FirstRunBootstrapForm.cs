@@ -171,8 +171,8 @@ public sealed class FirstRunBootstrapForm : DarkCardForm
         }
         catch (Exception ex)
         {
-            // 1_000_000_000 bytes (about 1 GB) is passed with the data root, presumably so
-            // disk-space failures get their own message.
+            // The safety buffer (about 1 GB) and the data root go with the exception, so a
+            // disk-full failure names them in its own message.
             DependencyBootstrap.LastError = BootstrapDiskSpace.MapBootstrapException(
                 ex, BootstrapDiskSpace.SafetyBufferBytes, AppPaths.DataRoot);
             AppLogger.Error($"Bootstrap: {ex}");
